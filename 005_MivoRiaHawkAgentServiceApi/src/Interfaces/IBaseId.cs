@@ -1,0 +1,5 @@
+namespace MivoRia.Hawk.Agent.Service.Api.Interfaces {
+    public interface IBaseId<T> {
+        T Value { get; }
+    }
+}

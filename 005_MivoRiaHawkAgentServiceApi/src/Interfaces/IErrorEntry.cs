@@ -1,0 +1,8 @@
+namespace MivoRia.Hawk.Agent.Service.Api.Interfaces
+{
+    public interface IErrorEntry
+    {
+        int code { get; set; }
+        string message { get; set; }
+    }
+}
