@@ -11,6 +11,7 @@ using System.Threading;
 using MivoRia.Agent.Monitor.Domain.Configuration;
 using MivoRia.Agent.Monitor.Domain.DataTypes;
 using MivoRia.Agent.Monitor.Sdk.Interfaces;
+using MivoRia.Agent.Monitor.Plugins.NtpTestMonitor;
 
 
 namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
@@ -538,7 +539,7 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 							if (tupleRecvRes.Item1 == 0) { break; }
 							
 							recvSize += tupleRecvRes.Item1;
-							receivedData.AddRange(tupleRecvRes.Item2);
+							receivedData.AddRange(tupleRecvRes.Item2.Take(tupleRecvRes.Item1));
 							// The loop stops as soon as nothing more is buffered locally. It does
 							// not wait for the peer to close.
 							if (fnDataAvailable() == false) { break; }
@@ -628,10 +629,10 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 				}
 				catch (SocketException socketException) {
 					if (socketException.SocketErrorCode == SocketError.TimedOut) {
-						errorCode = "common.results.error.connect-timeout";
+						errorCode = "common.results.error.send-timeout";
 					}
 					else {
-						errorCode = "common.results.error.unknown-connect-failure";
+						errorCode = "common.results.error.send-failure";
 					}
 
 					exception = socketException;
@@ -806,9 +807,11 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 		private static string ProcessHttpResponse(byte[] responseData) {
 			string encodingText = null;
 			
-			// The search for "text" runs over the whole response, not just the Content-Type
-			// header. Any "text" anywhere marks the reply as text.
-			var tupleFindContentTypeText = responseData.FindIndexOfSequence(ContentTypeTextBytes);
+			// "text" is looked for in the value of the Content-Type header only.
+			var tupleFindContentType = responseData.FindIndexOfSequence(ContentTypeBytes);
+			var contentTypeValue = (tupleFindContentType.Item1 == -1) ? null : responseData.FindIndexOfSequence(
+				HttpHeaderTerminationSeqBytes, tupleFindContentType.Item1 + ContentTypeBytes.Length).Item2;
+			var tupleFindContentTypeText = contentTypeValue.FindIndexOfSequence(ContentTypeTextBytes);
 			if (tupleFindContentTypeText.Item1 != -1) {
 				var tupleFindCharSetText = responseData.FindIndexOfSequence(CharacterSetBytes);
 				if (tupleFindCharSetText.Item1 != -1) {

@@ -4,6 +4,7 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor
     using MivoRia.Agent.Monitor.Sdk.DataTypes;
     using MivoRia.Agent.Monitor.Sdk.Interfaces;
     using MivoRia.Agent.Monitor.Sdk.Support;
+    using MivoRia.Agent.Monitor.Plugins.NtpTestMonitor;
     using System;
 
     /// <summary>
