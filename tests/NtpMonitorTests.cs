@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading.Tasks;
 using MivoRia.Agent.Monitor.Domain.DataTypes;
 using MivoRia.Agent.Monitor.Plugins.NtpTestMonitor;
 using MivoRia.Agent.Monitor.Sdk.Host;
@@ -24,7 +23,7 @@ namespace MivoRia.Tests
             {
                 return;
             }
-            Task.Run(() =>
+            PluginHost.Background(() =>
             {
                 IPEndPoint client = null;
                 byte[] request = _udp.Receive(ref client);

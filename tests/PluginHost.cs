@@ -29,6 +29,9 @@ namespace MivoRia.Tests
             return ((ICommandExecutorSessionTemporary)session).EndSession();
         }
 
+        /// <summary>Runs a test peer on its own thread, so a busy thread pool cannot delay it.</summary>
+        public static void Background(Action action) => new Thread(() => action()) { IsBackground = true }.Start();
+
         public static IStepResults Step(ITestResults results) => results.MonitorResults.Single().StepResults.Single();
 
         public static IReadOnlyDictionary<string, object> Metric(ITestResults results) => Step(results).Metrics.Single().MetricData;

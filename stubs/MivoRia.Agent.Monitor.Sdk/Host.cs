@@ -138,8 +138,17 @@ namespace MivoRia.Agent.Monitor.Sdk.Host
 
         public Stream Inner { get; }
 
-        public Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
-            Task.FromResult(Inner.Read(buffer, offset, count));
+        public Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+        {
+            try
+            {
+                return Task.FromResult(Inner.Read(buffer, offset, count));
+            }
+            catch (IOException ex) when (SocketErrors.IsTimeout(ex.InnerException))
+            {
+                throw new IOException(ex.Message, SocketErrors.TimedOut());
+            }
+        }
 
         public Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
         {
@@ -180,13 +189,29 @@ namespace MivoRia.Agent.Monitor.Sdk.Host
         public Task<UdpReceiveResult> ReceiveAsync()
         {
             IPEndPoint remote = null;
-            byte[] data = _client.Receive(ref remote);
-            return Task.FromResult(new UdpReceiveResult(data, remote));
+            try
+            {
+                byte[] data = _client.Receive(ref remote);
+                return Task.FromResult(new UdpReceiveResult(data, remote));
+            }
+            catch (SocketException ex) when (SocketErrors.IsTimeout(ex))
+            {
+                throw SocketErrors.TimedOut();
+            }
         }
 
         public Task<int> SendAsync(byte[] datagram, int bytes) => Task.FromResult(_client.Send(datagram, bytes));
 
         public void Close() => _client.Close();
+    }
+
+    /// <summary>Mono reports a socket timeout as WouldBlock; the host reports it as TimedOut.</summary>
+    internal static class SocketErrors
+    {
+        public static bool IsTimeout(Exception ex) =>
+            ex is SocketException && ((SocketException)ex).SocketErrorCode == SocketError.WouldBlock;
+
+        public static SocketException TimedOut() => new SocketException((int)SocketError.TimedOut);
     }
 
     public class TestMonitorCapabilities : ITestMonitorCapabilities
