@@ -5,3 +5,6 @@ here=$(cd "$(dirname "$0")" && pwd)
 export DEBIAN_FRONTEND=noninteractive
 apt-get update -qq
 apt-get install -y -qq mono-complete traceroute iputils-ping dnsutils curl openssl make gcc >/dev/null
+# Runtime folders of the agent API, and its network settings file (kept if already there).
+mkdir -p /opt/mivoria/bin /var/meldalor/hawk/syntheticnode/apisvc/pending /var/meldalor/hawk/syntheticnode/apisvc/test_results /var/meldalor/registry
+[ -f /var/meldalor/hawk/syntheticnode/network_settings.json ] || cp "$here/005_MivoRiaHawkAgentServiceApi/network_settings.json" /var/meldalor/hawk/syntheticnode/network_settings.json

@@ -131,7 +131,7 @@ namespace MivoRia.Tests
 
     /// <summary>The node service's tests and the API's share the monitor page and the tester processes.</summary>
     [CollectionDefinition(Name)]
-    public class NodeServiceCollection
+    public class NodeServiceCollection : ICollectionFixture<ApiHost>
     {
         public const string Name = "node service";
     }

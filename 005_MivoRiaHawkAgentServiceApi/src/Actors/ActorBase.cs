@@ -281,7 +281,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                     {
                         // Passed by ref so the helper can alter the start info. A failure here is
                         // logged but the test still launches.
-                        MivoRia.Hawk.Agent.Service.Api.OsDependentWork.SetEnvVars(ref ProcessStartInfo);
+                        OsDependentWork.SetEnvVars(ref ProcessStartInfo);
                     }
                     catch (Exception e)
                     {

@@ -234,12 +234,12 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
             }
 
             // If the IActor is not created, this pattern will still return null.
-            IActor actor = (IActor)Activator.CreateInstance(_knownTypesTable[_Test.TestType],
+            IActor actor = ((IActor)Activator.CreateInstance(_knownTypesTable[_Test.TestType],
                                                                _TestMediator,
                                                                _HawkSyntheticNodeServiceConfig,
                                                                _ErrorAccumulator,
                                                                _Logger,
-                                                               _NetworkMediator)
+                                                               _NetworkMediator))
                                                 .Initialize(bearerToken, _Test, _WantMockupData)
                                                 .Execute();
 

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 using MivoRia.Hawk.Agent.Service.Api.Interfaces;
-using MivoRia.Hawk.Agent.Service.Api.Constants;
 
 namespace MivoRia.Hawk.Agent.Service.Api.Models
 {

@@ -103,7 +103,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Models
         var error = new ErrorEntry
         {
           code = (int)System.Net.HttpStatusCode.BadRequest,
-          message = string.Format("error: Unable to abort changeId {0}.", changeId)
+          message = string.Format("error: Unable to read changeId {0}.", changeId)
         };
         _Logger.Error(error);
         _ErrorAccumulator.Errors.Add(error);

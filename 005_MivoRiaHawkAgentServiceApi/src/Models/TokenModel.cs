@@ -61,9 +61,11 @@ namespace MivoRia.Hawk.Agent.Service.Api.Models
 
       _Logger.Info(() => { return "GET /token/***"; });
 
-      // The validation result is ignored. The outcome reaches the caller only through the
-      // accumulated errors.
-      _TokenService.ValidateToken(bearerToken);
+      // The outcome reaches the caller through the accumulated errors; the token is not echoed.
+      if (!_TokenService.ValidateToken(bearerToken))
+      {
+        _ErrorAccumulator.Errors.Add(new ErrorEntry { code = 1, message = "error: the token is unknown or expired." });
+      }
 
       return new Results
       {

@@ -1,5 +1,6 @@
 using MivoRia.Hawk.Agent.Service.Api.Interfaces;
 using System;
+using Nancy;
 
 namespace MivoRia.Hawk.Agent.Service.Api.NancyModules
 {

@@ -64,6 +64,12 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers
                     errorAccumulator.Errors.Add(errorEntry);
                 }
             }
+            else
+            {
+                var errorEntry = new ErrorEntry() { code = 1, message = ret.Item2 };
+                _Logger.Error(errorEntry);
+                errorAccumulator.Errors.Add(errorEntry);
+            }
 
             return bearerTokenText;
         }

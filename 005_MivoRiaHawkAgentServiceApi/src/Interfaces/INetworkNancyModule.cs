@@ -1,0 +1,6 @@
+namespace MivoRia.Hawk.Agent.Service.Api.Interfaces
+{
+    public interface INetworkNancyModule
+    {
+    }
+}

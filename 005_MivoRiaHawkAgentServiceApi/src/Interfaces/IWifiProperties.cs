@@ -1,0 +1,9 @@
+namespace MivoRia.Hawk.Agent.Service.Api.Interfaces
+{
+    public interface IWifiProperties
+    {
+        bool status { get; set; }
+        string ssid { get; set; }
+        string adapterName { get; set; }
+    }
+}
