@@ -158,6 +158,12 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
         {
             Logger.Debug(() => "Execute called");
 
+            // The parameters are validated before anything runs; a failure gives no actor.
+            if (!ValidateParameters())
+            {
+                return null;
+            }
+
             // Mockup mode launches no process and never touches the semaphore; the result is
             // filled immediately.
             if (WantMockupData)
@@ -362,7 +368,8 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
         #endregion HELPERS
 
         /// <summary>
-        /// A null value means that test type has no mockup resource prefix.
+        /// The mockup resource prefix of each test type; a null value means that test type has no
+        /// mockup resource.
         /// </summary>
         private static Dictionary<string, string> _MockupData = new Dictionary<string, string>()
         {
@@ -573,9 +580,8 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
 
         private string GetMockupString()
         {
-            // The test type is the resource key and "Success" is appended to the fetched text. A
-            // missing resource yields null, so the result is just "Success".
-            return MivoRia.Hawk.Agent.Service.Api.Properties.Resources.ResourceManager.GetString(Test.TestType) + "Success";
+            // The resource name is the test type's prefix followed by "Success".
+            return MivoRia.Hawk.Agent.Service.Api.Properties.Resources.ResourceManager.GetString(_MockupData[Test.TestType] + "Success");
         }
 
         /// <summary>

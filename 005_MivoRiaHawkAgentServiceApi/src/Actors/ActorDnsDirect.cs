@@ -35,11 +35,11 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
             {
                 IPAddress ipAddress = null;
 
-                // The placeholder is resolved from config. Parse throws if the configured primary
-                // DNS server is not a valid IP address.
+                // The placeholder is resolved from config, which stores the primary DNS server as
+                // http://ADDRESS; the address is the URL's host.
                 if (Test.Parameters["post_data"] == "cp_host_dns_primary")
                 {
-                    ipAddress = IPAddress.Parse(HawkSyntheticNodeServiceConfig.PrimaryDnsServer);
+                    ipAddress = IPAddress.Parse(new Uri(HawkSyntheticNodeServiceConfig.PrimaryDnsServer).DnsSafeHost);
                 }
                 else if (IPAddress.TryParse(Test.Parameters["post_data"], out ipAddress))
                 {

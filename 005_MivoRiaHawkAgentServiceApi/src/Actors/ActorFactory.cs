@@ -147,7 +147,12 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
 
                 {
                     "cp_mock_data",
-                    null
+                    () =>
+                    {
+                        // The test is answered from its type's mockup resource; no tester runs.
+                        _WantMockupData = true;
+                        return "cp_mock_data";
+                    }
                 }
             };
         }
@@ -376,8 +381,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                     return new List<string> { testUrl.Replace("cp_host_proxy", strProxyForJustThisOne) };
                 }
 
-                // An exact match on a placeholder name. A null lambda, as for cp_mock_data, would
-                // throw a NullReferenceException on the call below.
+                // An exact match on a placeholder name.
                 if (_knownCanonicalUrlsTable.TryGetValue(testUrl, out funcUrl))
                 {
                     string canonical = funcUrl();

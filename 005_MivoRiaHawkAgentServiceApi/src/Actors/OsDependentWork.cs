@@ -164,8 +164,8 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
 
 
         /// <summary>
-        /// exePath is not used. Both exceptions leave exited false, so a PID that is unknown or no
-        /// longer accessible counts as not exited.
+        /// exePath is not used. A PID that no longer exists has exited; one that is no longer
+        /// accessible counts as not exited.
         /// </summary>
         private static void ProcessHasExitedPartial(int pid, string exePath, ref bool exited)
         {
@@ -182,6 +182,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                 /* So the process can basically be in one of a few states that need to be handled differently.
                  *  1.)  The kernel doe not have a record of a process with the given pid
                  */
+                exited = true;
             }
             catch (InvalidOperationException)
             {

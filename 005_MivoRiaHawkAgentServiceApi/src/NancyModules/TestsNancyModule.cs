@@ -26,7 +26,8 @@ namespace MivoRia.Hawk.Agent.Service.Api.NancyModules
                 var strCode = 200;
                 foreach (var err in results.errors)
                 {
-                    if (err.code > 0)
+                    // Only HTTP status codes become the status; the API's own codes 1 to 4 do not.
+                    if (err.code >= 100)
                     {
                         strCode = err.code;
                         break;

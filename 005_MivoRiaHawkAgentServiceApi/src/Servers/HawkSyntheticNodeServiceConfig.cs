@@ -83,7 +83,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers {
     public String WinHttpProxyServerAuthPassword { get => _StaticConfiguration["WinHttpProxyServerAuthPassword"]; }
     public String DefaultGateway { get => _DynamicConfiguration["DefaultGateway"]; }
     public String PrimaryDnsServer { get => _DynamicConfiguration["PrimaryDnsServer"]; }
-    private DateTime _DataExpiresAt { get; set; } = DateTime.MinValue;
+    private Dictionary<Dictionary<String, String>, DateTime> _DataExpiresAt { get; } = new Dictionary<Dictionary<String, String>, DateTime>();
 
     public Boolean WeShutdownHawkSyntheticNodeService { get; set; }
 
@@ -273,16 +273,15 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers {
     }
 
     async private Task GetConfiguration(Dictionary<String, String> dictionary, String endpoint, String pattern, IErrorAccumulator errorAccumulator) {
-      // One expiry time is shared by every dictionary. Once any fetch starts, the other
-      // dictionary's fetch within the next 10 seconds returns at once, so
-      // GetAllConfigurationSettings refreshes the dynamic table only when the static fetch did not
-      // run.
-      if(DateTime.Now < _DataExpiresAt) {
+      // Each dictionary keeps its own expiry time, so a fetch of one table within the last 10
+      // seconds does not hold back a fetch of the other.
+      DateTime expiresAt;
+      if(_DataExpiresAt.TryGetValue(dictionary, out expiresAt) && DateTime.Now < expiresAt) {
         return;
       }
       // The expiry is set before the request, so a failed fetch also suppresses further attempts
       // for DataValidityInSeconds.
-      _DataExpiresAt = DateTime.Now.AddSeconds(DataValidityInSeconds);
+      _DataExpiresAt[dictionary] = DateTime.Now.AddSeconds(DataValidityInSeconds);
       Int32 retryCount = 0;
       Int32 seriesTally = 0;
       Int32 totalWaitTime = 0;

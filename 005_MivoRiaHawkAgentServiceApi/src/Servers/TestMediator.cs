@@ -99,10 +99,8 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers
                 test.ProcessIds[testInstance] = -1;
             }
 
-            // The completion check compares array length, not filled slots, so once JsonResults is
-            // sized to TestUrls.Count it holds on every call, and EndTime is reset at each result
-            // rather than only the last.
-            if (test.JsonResults.Length == test.TestUrls.Count)
+            // The test ends when every instance has posted its result.
+            if (test.JsonResults.Count(r => r != null) == test.TestUrls.Count)
             {
                 test.EndTime = DateTime.UtcNow;
             }
@@ -205,7 +203,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers
 
             // No results at all yields codes 1 and 2, with code 2 listing every URL joined by ",
             // "; for example "a, b, c".
-            if (test.JsonResults == null || test.JsonResults.Count() == 0)
+            if (test.JsonResults == null || test.JsonResults.Count(r => r != null) == 0)
             {
                 error1 = new ErrorEntry()
                 {
@@ -227,7 +225,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers
 
                 errors = errors.Concat(new List<ErrorEntry>() { error1, error2 }).ToList();
             }
-            else if (test.JsonResults.Count() < test.TestUrls.Count())
+            else if (test.JsonResults.Count(r => r != null) < test.TestUrls.Count())
             {
                 error1 = new ErrorEntry()
                 {
