@@ -144,8 +144,8 @@ namespace MivoRia.Common.Core.Utility
         public static string GetDescriptionFromAssembly(Assembly assembly) =>
             assembly.GetCustomAttribute<AssemblyDescriptionAttribute>()?.Description;
 
-        /// <summary>Kills every process of that name, with or without its extension; true when none is left.</summary>
-        public static bool ForceKillRunningProcess(string name) => ProcessesNamed(name).All(ForceKill);
+        /// <summary>Kills every process of that name, with or without its extension; true when every kill succeeded.</summary>
+        public static bool ForceKillRunningProcess(string name) => ProcessesNamed(name).ToList().Aggregate(true, (killed, process) => ForceKill(process) && killed);
 
         public static bool ForceKillRunningProcess(int id, bool waitForExit, bool killChildren)
         {
@@ -166,7 +166,7 @@ namespace MivoRia.Common.Core.Utility
             try
             {
                 process.Kill();
-                return process.WaitForExit(5000);
+                return true;
             }
             catch (InvalidOperationException)
             {

@@ -42,19 +42,23 @@ connect() {  # tries a TCP (or UDP) connection attempts times and reports each
   done
 }
 
+# The tool runs as this script's own child (no subshell), so killing the tester leaves no tester behind.
+out=$(mktemp)
 case "$monitor" in
-  2)  if [ -n "$proxy_host" ]; then output=$(curl -sS -i -m 30 -x "$proxy_host:$proxy_port" "$url" 2>&1)
-      else output=$(curl -sS -i -m 30 "$url" 2>&1); fi ;;
-  8)  output=$(ping -n -c "$attempts" -W 2 "$host" 2>&1) ;;
-  9)  output=$(traceroute -I -w 2 "$host" 2>&1) ;;
-  10) output=$(dig +trace "$host" 2>&1) ;;
-  11) output=$(connect 2>&1) ;;
-  13) output=$(dig "@$dns_server" "$host" 2>&1) ;;
-  14) output=$(traceroute -w 2 "$host" 2>&1) ;;
-  29) output=$(traceroute -T -p "$port" -w 2 "$host" 2>&1) ;;
-  *)  output="unknown monitor $monitor"; false ;;
+  2)  if [ -n "$proxy_host" ]; then curl -sS -i -m 30 -x "$proxy_host:$proxy_port" "$url" >"$out" 2>&1
+      else curl -sS -i -m 30 "$url" >"$out" 2>&1; fi ;;
+  8)  ping -n -c "$attempts" -W 2 "$host" >"$out" 2>&1 ;;
+  9)  traceroute -I -w 2 "$host" >"$out" 2>&1 ;;
+  10) dig +trace "$host" >"$out" 2>&1 ;;
+  11) connect >"$out" 2>&1 ;;
+  13) dig "@$dns_server" "$host" >"$out" 2>&1 ;;
+  14) traceroute -w 2 "$host" >"$out" 2>&1 ;;
+  29) traceroute -T -p "$port" -w 2 "$host" >"$out" 2>&1 ;;
+  *)  echo "unknown monitor $monitor" >"$out"; false ;;
 esac
 exit_code=$?
+output=$(cat "$out")
+rm -f "$out"
 
 json() {  # the text as a JSON string
   printf '%s' "$1" | tr -d '\000-\010\013\014\016-\037' | sed -e 's/\\/\\\\/g' -e 's/"/\\"/g' -e 's/\t/\\t/g' -e 's/\r/\\r/g' \
