@@ -24,7 +24,7 @@ namespace MivoRia.Tests
 
         public void Start() => OnStart(new string[0]);
 
-        public void Stop() => StopService(true);
+        public void StopFromHost() => StopService(true);
     }
 
     [Collection(NodeServiceCollection.Name)]
@@ -102,7 +102,7 @@ namespace MivoRia.Tests
             int replay = text.IndexOf("Pre Startup Logging Begin", StringComparison.Ordinal);
             Assert.Contains("InitBrowserMonitorJobs - no browser monitors enabled", text.Substring(replay));
             Assert.True(text.IndexOf("JobPool - started", StringComparison.Ordinal) < replay);
-            service.Stop();
+            service.StopFromHost();
         }
 
         [Fact]
@@ -114,7 +114,7 @@ namespace MivoRia.Tests
             File.Copy("/bin/sleep", tester);
             using (Process process = Process.Start(tester, "60"))
             {
-                new NodeServiceUnderTest().Stop();
+                new NodeServiceUnderTest().StopFromHost();
                 Assert.True(process.WaitForExit(10000));
             }
             Directory.Delete(folder, true);
