@@ -136,6 +136,18 @@ namespace MivoRia.Tests
         }
 
         [Fact]
+        public void TesterThatEndsWithoutPostingEndsTheTest()
+        {
+            string id = ApiTests.Id(ApiTests.Post(_api, "{\"testType\":\"ping\",\"testUrl\":\"http://127.0.0.1\",\"pingAttempts\":\"20\"}"));
+            int pid = ApiTests.TesterPid(id);
+            Assert.True(ApiTests.Eventually(() => (int)ApiTests.Status(_api, id)["RunningTests"] == 1));
+            Process.GetProcessById(pid).Kill();
+            JObject results = ApiTests.Results(_api, id);
+            Assert.Contains(results["errors"], error => (int)error["code"] == 1);
+            Assert.Contains(results["errors"], error => (string)error["message"] == "http://127.0.0.1");
+        }
+
+        [Fact]
         public void ResultsFromAnotherAddressAreRefused()
         {
             using (var client = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
@@ -239,6 +251,16 @@ namespace MivoRia.Tests
             Assert.Equal(
                 new[] { "http://127.0.0.1:8080/log", "http://127.0.0.2:8080/log", "http://127.0.0.3/log", "http://localhost:8080/log" },
                 Urls(ApiTests.Id(posted)).OrderBy(url => url, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void PrimaryDnsServerNameIsTheConfiguredAddress()
+        {
+            // Mock data: the validated address is not queried.
+            JObject posted = null;
+            Assert.True(ApiTests.Eventually(() => ApiTests.Id(posted = ApiTests.Post(_api,
+                "{\"testType\":\"dns-direct\",\"testUrl\":\"cp_mock_data\",\"post_data\":\"cp_host_dns_primary\"}")) != null));
+            Assert.Equal(0, (int)posted["errors"][0]["code"]);
         }
     }
 }

@@ -581,7 +581,9 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
         private string GetMockupString()
         {
             // The resource name is the test type's prefix followed by "Success".
-            return MivoRia.Hawk.Agent.Service.Api.Properties.Resources.ResourceManager.GetString(_MockupData[Test.TestType] + "Success");
+            string prefix;
+            _MockupData.TryGetValue(Test.TestType, out prefix);
+            return MivoRia.Hawk.Agent.Service.Api.Properties.Resources.ResourceManager.GetString(prefix + "Success");
         }
 
         /// <summary>
