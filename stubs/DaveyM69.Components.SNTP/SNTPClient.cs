@@ -51,8 +51,6 @@ namespace DaveyM69.Components.SNTP
         public double RootDelay { get; internal set; }
 
         public double RootDispersion { get; internal set; }
-
-        public int Stratum { get; internal set; }
     }
 
     public class QueryServerCompletedEventArgs : EventArgs
@@ -167,7 +165,6 @@ namespace DaveyM69.Components
 
             return new SNTPData
             {
-                Stratum = reply[1],
                 LocalClockOffset = ((t2 - t1) + (t3 - t4)) / 2,
                 RoundTripDelay = (t4 - t1) - (t3 - t2),
                 RootDelay = (int)ReadUInt32(reply, 4) / 65536.0,

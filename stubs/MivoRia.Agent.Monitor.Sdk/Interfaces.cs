@@ -185,10 +185,7 @@ namespace MivoRia.Agent.Monitor.Sdk.Support
             : base($"{source}: no session for the command (session id {sessionId})")
         {
             Source = source;
-            SessionId = sessionId;
         }
-
-        public WebDriverSessionId SessionId { get; }
     }
 
     /// <summary>Base of a plug-in's test session: its name, its logger and the three navigation members.</summary>

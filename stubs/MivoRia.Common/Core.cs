@@ -235,8 +235,6 @@ namespace MivoRia.Common.Core.Threading
 
         public IReadOnlyList<Job> PreRequisites => _preRequisites;
 
-        public string State { get; private set; } = "created";
-
         public void Add(Job job) => _jobs.Add(job);
 
         public void AddJobPoolPreRequisite(Job job) => _preRequisites.Add(job);
@@ -251,7 +249,6 @@ namespace MivoRia.Common.Core.Threading
 
         private void Change(string state, Logger log)
         {
-            State = state;
             foreach (Job job in _preRequisites.Concat(_jobs))
             {
                 log?.Info($"{nameof(JobPool)} - {state} {job.Name}");

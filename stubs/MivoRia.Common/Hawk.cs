@@ -160,15 +160,12 @@ namespace MivoRia.Common.Core.Web
 {
     public static class WinHttp
     {
-        public static int MaxConnections { get; private set; }
-
         public static void AddParameters(ConfigParameterContainer parameters, bool flag)
         {
         }
 
         public static void Init(Logger log, int maxConnections)
         {
-            MaxConnections = maxConnections;
             log?.Info($"{nameof(WinHttp)} - {maxConnections} connections");
         }
     }

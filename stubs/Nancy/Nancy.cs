@@ -34,21 +34,11 @@ namespace Nancy
             set => _values[name] = value;
         }
 
-        public IEnumerable<string> Keys => _values.Keys;
-
         public override bool TryGetMember(GetMemberBinder binder, out object result)
         {
             result = this[binder.Name];
             return true;
         }
-
-        public override bool TrySetMember(SetMemberBinder binder, object value)
-        {
-            _values[binder.Name] = value;
-            return true;
-        }
-
-        public override IEnumerable<string> GetDynamicMemberNames() => _values.Keys;
     }
 
     /// <summary>A route or form value that converts to Guid, int and string.</summary>

@@ -76,7 +76,7 @@ namespace Nancy.Hosting.Self
             }
         }
 
-        public NancyContext Handle(Request request)
+        private NancyContext Handle(Request request)
         {
             var context = new NancyContext { Request = request };
             using (ILifetimeScope scope = _container.BeginLifetimeScope())
