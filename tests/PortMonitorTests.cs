@@ -83,7 +83,7 @@ namespace MivoRia.Tests
         public void ExchangeRecordsTimingsSizesAndTextEncoding()
         {
             byte[] reply = Encoding.GetEncoding("iso-8859-1").GetBytes(
-                "HTTP/1.0 200 OK\r\nContent-Type: text/html; charset=iso-8859-1\r\n\r\n<p>caf\u00e9</p>");
+                "HTTP/1.0 200 OK\r\nContent-type: text/html; charset=iso-8859-1\r\n\r\n<p>caf\u00e9</p>");
             var metric = PortTest.RunAgainst(reply, "GET / HTTP/1.0\r\n\r\n");
 
             Assert.False(metric.ContainsKey("common.results.error-code"));
@@ -177,7 +177,7 @@ namespace MivoRia.Tests
             var accepted = PortTest.Run(url, "GET / HTTP/1.0\r\n\r\n", ignoreSslErrors: true);
             Assert.False(accepted.ContainsKey("common.results.error-code"));
             Assert.True(PortTest.Valid(accepted, "ssl") && PortTest.Valid(accepted, "receive"));
-            Assert.StartsWith("HTTP/1.0 200", Encoding.ASCII.GetString((byte[])accepted["cp-tcp.results.metrics.response-data"]));
+            Assert.StartsWith("HTTP/1.0 200", ((EncodedDataBuffer)accepted["cp-tcp.results.metrics.response-data"]).ToString());
         }
 
         public void Dispose()

@@ -40,7 +40,7 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 		private static readonly byte[] XmlResponseIdentifierTextBytes = System.Text.Encoding.UTF8.GetBytes("<?xml");
 		private static readonly byte[] JsonResponseIdentifierTextBytes = System.Text.Encoding.UTF8.GetBytes("{");
 		private static readonly byte[] CharacterSetBytes = System.Text.Encoding.UTF8.GetBytes("charset=");
-		private static readonly byte[] ContentTypeBytes = System.Text.Encoding.UTF8.GetBytes("\r\nContent-Type: ");
+		private static readonly byte[] ContentTypeBytes = System.Text.Encoding.UTF8.GetBytes("\r\ncontent-type: ");
 		private static readonly byte[] ContentTypeTextBytes = System.Text.Encoding.UTF8.GetBytes("text");
 		private static readonly byte[] XmlEncodingTextBytes = System.Text.Encoding.UTF8.GetBytes("encoding=\"");
 		private static readonly byte[] HttpHeaderTerminationSeqBytes = System.Text.Encoding.UTF8.GetBytes("\r\n");
@@ -807,8 +807,9 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 		private static string ProcessHttpResponse(byte[] responseData) {
 			string encodingText = null;
 			
-			// "text" is looked for in the value of the Content-Type header only.
-			var tupleFindContentType = responseData.FindIndexOfSequence(ContentTypeBytes);
+			// "text" is looked for in the value of the Content-Type header only. Header names are
+			// case-insensitive: the name is found in a lower-cased ASCII copy with the same offsets.
+			var tupleFindContentType = responseData.Select(b => (b >= 'A' && b <= 'Z') ? (byte)(b + 32) : b).ToArray().FindIndexOfSequence(ContentTypeBytes);
 			var contentTypeValue = (tupleFindContentType.Item1 == -1) ? null : responseData.FindIndexOfSequence(
 				HttpHeaderTerminationSeqBytes, tupleFindContentType.Item1 + ContentTypeBytes.Length).Item2;
 			var tupleFindContentTypeText = contentTypeValue.FindIndexOfSequence(ContentTypeTextBytes);

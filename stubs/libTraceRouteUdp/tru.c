@@ -1,4 +1,5 @@
 /* Stand-in for the native UDP traceroute library libTraceRouteUdp.so: hands on to the system's traceroute. */
+#define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
 #include <poll.h>
