@@ -50,12 +50,16 @@ namespace MivoRia.Tests
         public static IEnumerable<JObject> Outputs(JObject results) =>
             results["results"]["dictionary"].Where(result => result.Type == JTokenType.String).Select(result => JObject.Parse((string)result));
 
-        public static int TesterPid(string id)
+        public static int TesterPid(string id) => Pid(p => Cmdline(p).Contains(id) && ParentOf(p) == Process.GetCurrentProcess().Id);
+
+        /// <summary>The process that the tester started for the test's tool.</summary>
+        public static int ToolPid(int testerPid) => Pid(p => ParentOf(p) == testerPid);
+
+        private static int Pid(Func<int, bool> match)
         {
             int pid = 0;
             Assert.True(Eventually(() => (pid = Directory.GetDirectories("/proc").Select(Path.GetFileName)
-                .Where(name => name.All(char.IsDigit)).Select(int.Parse)
-                .FirstOrDefault(p => Cmdline(p).Contains(id) && ParentOf(p) == Process.GetCurrentProcess().Id)) != 0));
+                .Where(name => name.All(char.IsDigit)).Select(int.Parse).FirstOrDefault(match)) != 0));
             return pid;
         }
 
@@ -126,13 +130,14 @@ namespace MivoRia.Tests
         }
 
         [Fact]
-        public void DeletingARunningTestKillsItsTester()
+        public void DeletingARunningTestKillsItsTesterAndItsTool()
         {
-            string id = ApiTests.Id(ApiTests.Post(_api, "{\"testType\":\"ping\",\"testUrl\":\"http://127.0.0.1\",\"pingAttempts\":\"20\"}"));
+            string id = ApiTests.Id(ApiTests.Post(_api, "{\"testType\":\"ping\",\"testUrl\":\"http://127.0.0.1\",\"pingAttempts\":\"60\"}"));
             int pid = ApiTests.TesterPid(id);
+            int tool = ApiTests.ToolPid(pid);
             Assert.True(ApiTests.Eventually(() => (int)ApiTests.Status(_api, id)["RunningTests"] == 1));
             Assert.Equal(0, (int)_api.Json(HttpMethod.Delete, "tests/" + id)["errors"][0]["code"]);
-            Assert.True(ApiTests.Eventually(() => ApiTests.Gone(pid)));
+            Assert.True(ApiTests.Eventually(() => ApiTests.Gone(pid) && ApiTests.Gone(tool)));
         }
 
         [Fact]
@@ -182,11 +187,16 @@ namespace MivoRia.Tests
             _api = api;
         }
 
+        private IEnumerable<string> ListedIds() => _api.Json(HttpMethod.Get, "tests")["results"]["dictionary"].Select(test => (string)test["TestId"]);
+
+        /// <summary>A refused request gives no id, and leaves no test listed.</summary>
         private void AssertRefused(string json, int code)
         {
+            List<string> listed = ListedIds().ToList();
             JObject posted = ApiTests.Post(_api, json);
             Assert.Null(posted["results"]["testExecutionId"]);
             Assert.Contains(posted["errors"], error => (int)error["code"] == code);
+            Assert.Empty(ListedIds().Except(listed));
         }
 
         [Fact]
@@ -213,6 +223,10 @@ namespace MivoRia.Tests
             AssertRefused("{\"testType\":\"ping\",\"testUrl\":\"http://127.0.0.1\",\"pingAttempts\":\"256\"}", 400);
             AssertRefused("{\"testType\":\"ping-tcp\",\"testUrl\":\"http://127.0.0.1\",\"pingAttempts\":\"-1\"}", 400);
         }
+
+        [Fact]
+        public void ParameterThatTheTypeDoesNotTake() =>
+            AssertRefused("{\"testType\":\"sno\",\"testUrl\":\"http://127.0.0.1\",\"extra\":\"1\"}", 404);
 
         [Fact]
         public void ProxyUrlWithNoProxyConfigured() => AssertRefused("{\"testType\":\"sno\",\"testUrl\":\"http://cp_host_proxy/\"}", 404);

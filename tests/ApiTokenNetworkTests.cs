@@ -1,8 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
 using System.Security.Cryptography;
 using Mivoria.Hawk.Agent.Common;
 using MivoRia.Common.Shared.Core.Utility;
@@ -129,6 +132,13 @@ namespace MivoRia.Tests
         }
 
         [Fact]
+        public void ChangeWhoseBodyDoesNotConvertOpensNothing()
+        {
+            Assert.Equal(500, (int)_api.Json(HttpMethod.Post, "network/changes", "{\"proxy\":{\"use_fixed\":\"maybe\"}}")["errors"][0]["code"]);
+            Assert.Equal(0, (int)_api.Json(HttpMethod.Delete, "network/" + Begin())["errors"][0]["code"]);
+        }
+
+        [Fact]
         public void UncommittedChangeEndsWhenItsTimerRunsOut()
         {
             NetworkMediator.TransactionTimeout = TimeSpan.FromMilliseconds(200);
@@ -181,6 +191,51 @@ namespace MivoRia.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             AssertCors(response);
             Assert.Equal(500, (int)JObject.Parse(response.Content.ReadAsStringAsync().Result)["errors"][0]["code"]);
+        }
+
+        [Fact]
+        public void BodylessPostKeepsTheListenersAnswerAndTheApiServesOn()
+        {
+            // The test host outlives an unhandled exception and the API's own program does not, so
+            // the program runs here as a user starts it, from a copy whose base address is a free port.
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll").Concat(Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "SnApiSvc.exe*")))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var baseAddress = new Uri($"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/api/v1/");
+            probe.Stop();
+            string config = Path.Combine(folder, "SnApiSvc.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("http://127.0.0.1:80/api/v1/", baseAddress.ToString()));
+            using (Process api = Process.Start(new ProcessStartInfo("mono", "SnApiSvc.exe") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                try
+                {
+                    while (!api.StandardOutput.ReadLine().StartsWith("SnApiSvc listening"))
+                    {
+                    }
+                    using (var client = new TcpClient())
+                    {
+                        client.Connect(IPAddress.Loopback, baseAddress.Port);
+                        byte[] request = Encoding.ASCII.GetBytes($"POST {baseAddress.AbsolutePath}token HTTP/1.1\r\nHost: 127.0.0.1\r\nConnection: close\r\n\r\n");
+                        client.GetStream().Write(request, 0, request.Length);
+                        Assert.StartsWith("HTTP/1.1 411", new StreamReader(client.GetStream()).ReadLine());
+                    }
+                    Assert.False(api.WaitForExit(500));
+                    Assert.Equal(HttpStatusCode.OK, new HttpClient().GetAsync(new Uri(baseAddress, "network")).Result.StatusCode);
+                }
+                finally
+                {
+                    if (!api.HasExited)
+                    {
+                        api.Kill();
+                    }
+                    Directory.Delete(folder, true);
+                }
+            }
         }
 
         [Fact]

@@ -71,8 +71,16 @@ namespace Nancy.Hosting.Self
             }
             catch (Exception)
             {
-                listenerContext.Response.StatusCode = 500;
-                listenerContext.Response.Close();
+                try
+                {
+                    listenerContext.Response.StatusCode = 500;
+                    listenerContext.Response.Close();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The listener has answered this request itself (411 for a POST or PUT with no
+                    // body) and closed its response: that answer stays.
+                }
             }
         }
 

@@ -1,5 +1,8 @@
 #!/bin/bash
 # Stand-in for the agent's tester snsvctest.exe: runs one test with Debian's tools and posts its result to the API.
+# Mono starts the tester with SIGPIPE ignored, and its tools would inherit that: the tester runs
+# once more with SIGPIPE restored, so that a tool whose reader is gone ends.
+[ -n "$SNSVCTEST_SIGPIPE" ] || exec env --default-signal=PIPE SNSVCTEST_SIGPIPE=1 "$BASH" "$0" "$@"
 monitor= url= api_url= attempts=4 dns_server= proxy_host= proxy_port=
 while [ $# -gt 0 ]; do
   case "$1" in
@@ -42,23 +45,21 @@ connect() {  # tries a TCP (or UDP) connection attempts times and reports each
   done
 }
 
-# The tool runs as this script's own child (no subshell), so killing the tester leaves no tester behind.
-out=$(mktemp)
-case "$monitor" in
-  2)  if [ -n "$proxy_host" ]; then curl -sS -i -m 30 -x "$proxy_host:$proxy_port" "$url" >"$out" 2>&1
-      else curl -sS -i -m 30 "$url" >"$out" 2>&1; fi ;;
-  8)  ping -n -c "$attempts" -W 2 "$host" >"$out" 2>&1 ;;
-  9)  traceroute -I -w 2 "$host" >"$out" 2>&1 ;;
-  10) dig +trace "$host" >"$out" 2>&1 ;;
-  11) connect >"$out" 2>&1 ;;
-  13) dig "@$dns_server" "$host" >"$out" 2>&1 ;;
-  14) traceroute -w 2 "$host" >"$out" 2>&1 ;;
-  29) traceroute -T -p "$port" -w 2 "$host" >"$out" 2>&1 ;;
-  *)  echo "unknown monitor $monitor" >"$out"; false ;;
-esac
+# The tool's output is read through a pipe, and exec makes the tool the only child: once the
+# tester is killed, the tool ends at its next write, and no tester is left behind.
+output=$(case "$monitor" in
+  2)  if [ -n "$proxy_host" ]; then exec curl -sS -i -m 30 -x "$proxy_host:$proxy_port" "$url" 2>&1
+      else exec curl -sS -i -m 30 "$url" 2>&1; fi ;;
+  8)  exec ping -n -c "$attempts" -W 2 "$host" 2>&1 ;;
+  9)  exec traceroute -I -w 2 "$host" 2>&1 ;;
+  10) exec dig +trace "$host" 2>&1 ;;
+  11) connect 2>&1 ;;
+  13) exec dig "@$dns_server" "$host" 2>&1 ;;
+  14) exec traceroute -w 2 "$host" 2>&1 ;;
+  29) exec traceroute -T -p "$port" -w 2 "$host" 2>&1 ;;
+  *)  echo "unknown monitor $monitor"; false ;;
+esac)
 exit_code=$?
-output=$(cat "$out")
-rm -f "$out"
 
 json() {  # the text as a JSON string
   printf '%s' "$1" | tr -d '\000-\010\013\014\016-\037' | sed -e 's/\\/\\\\/g' -e 's/"/\\"/g' -e 's/\t/\\t/g' -e 's/\r/\\r/g' \

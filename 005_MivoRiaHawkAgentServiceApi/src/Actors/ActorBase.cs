@@ -144,6 +144,13 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
             Test = test;
             WantMockupData = wantMockupData;
 
+            // The parameters are validated before the test is registered; a failure gives no
+            // actor and leaves no test behind.
+            if (!ValidateParameters())
+            {
+                return null;
+            }
+
             // Registers the test with the mediator before anything runs, so it can be found while
             // executing.
             TestMediator.AddTest(bearerToken, test);
@@ -157,12 +164,6 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
         public IActor Execute(int testInstance = 0, string commandLine = "")
         {
             Logger.Debug(() => "Execute called");
-
-            // The parameters are validated before anything runs; a failure gives no actor.
-            if (!ValidateParameters())
-            {
-                return null;
-            }
 
             // Mockup mode launches no process and never touches the semaphore; the result is
             // filled immediately.

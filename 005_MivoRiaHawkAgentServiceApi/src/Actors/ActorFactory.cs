@@ -246,10 +246,10 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                                                                _Logger,
                                                                _NetworkMediator))
                                                 .Initialize(bearerToken, _Test, _WantMockupData)
-                                                .Execute();
+                                                ?.Execute();
 
-            // A null here comes from the chained Initialize or Execute on the actor, not from
-            // Activator.
+            // A null here comes from the chained Initialize, which returns null when the
+            // parameters fail validation, not from Activator.
             if (actor == null)
             {
                 _Logger.Error(() => string.Format("Creation of IActor {0} failed",

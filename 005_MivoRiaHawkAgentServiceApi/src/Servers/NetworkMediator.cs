@@ -67,6 +67,15 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers
 
         public string BeginNetworkSettingsChangeTransaction(IDictionary<string, object> requestBody)
         {
+            // The requested settings are read first, so that a body which does not convert opens
+            // no change.
+            var nextNetworkConfig = new NetworkConfig
+            {
+                IpAddress = Requested<IpAddress>(requestBody, "ip_address"),
+                Proxy = Requested<ProxyConfig>(requestBody, "proxy"),
+                Dns = Requested<DnsConfiguration>(requestBody, "dns"),
+                Wifi = Requested<WifiConfiguration>(requestBody, "wifi")
+            };
             if (!_SharedState.BeginTransaction())
             {
                 var error = new ErrorEntry { code = 409, message = "error: another network change is already open." };
@@ -84,13 +93,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers
                 Dns = settings["dns"]?.ToObject<DnsConfiguration>(),
                 Wifi = settings["wifi"]?.ToObject<WifiConfiguration>()
             };
-            _SharedState.NextNetworkConfig = new NetworkConfig
-            {
-                IpAddress = Requested<IpAddress>(requestBody, "ip_address"),
-                Proxy = Requested<ProxyConfig>(requestBody, "proxy"),
-                Dns = Requested<DnsConfiguration>(requestBody, "dns"),
-                Wifi = Requested<WifiConfiguration>(requestBody, "wifi")
-            };
+            _SharedState.NextNetworkConfig = nextNetworkConfig;
 
             var timer = new System.Timers.Timer(TransactionTimeout.TotalMilliseconds) { AutoReset = false };
             timer.Elapsed += (sender, e) =>
