@@ -11,19 +11,19 @@ namespace MivoRia.Tests
     /// <summary>Drives a plug-in the way the test engine does, with the stand-in SDK's providers.</summary>
     internal static class PluginHost
     {
-        public static ITestMonitor Load(ITestMonitor monitor)
+        public static ITestMonitor Load(ITestMonitor monitor, ISocketServicesProvider sockets = null)
         {
             var host = new HostContext();
-            ((IRequiresProvider<ISocketServicesProvider>)monitor).Provider = new SocketServicesProvider();
+            ((IRequiresProvider<ISocketServicesProvider>)monitor).Provider = sockets ?? new SocketServicesProvider();
             ((IRequiresProvider<IDnsResolverProvider>)monitor).Provider = new DnsResolverProvider(host.TimingProvider);
             monitor.Initialize(host);
             return monitor;
         }
 
         public static ITestResults Run(ITestMonitor monitor, string url, IDictionary<string, object> capabilities = null,
-            CancellationToken token = default(CancellationToken))
+            CancellationToken token = default(CancellationToken), ISocketServicesProvider sockets = null)
         {
-            ICommandExecutorSession session = Load(monitor).CreateTestSession(token);
+            ICommandExecutorSession session = Load(monitor, sockets).CreateTestSession(token);
             session.ExecuteCommand(new NewSessionCommand(new TestMonitorCapabilities(capabilities ?? new Dictionary<string, object>())));
             session.ExecuteCommand(new GetCommand(new Uri(url)));
             return ((ICommandExecutorSessionTemporary)session).EndSession();

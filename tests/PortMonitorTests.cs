@@ -9,6 +9,8 @@ using System.Threading;
 using MivoRia.Agent.Monitor.Domain.DataTypes;
 using MivoRia.Agent.Monitor.Domain.Entities;
 using MivoRia.Agent.Monitor.Plugins.PortTestMonitor;
+using MivoRia.Agent.Monitor.Sdk.Host;
+using MivoRia.Agent.Monitor.Sdk.Interfaces;
 using Xunit;
 
 namespace MivoRia.Tests
@@ -140,21 +142,26 @@ namespace MivoRia.Tests
         {
             Directory.CreateDirectory(_folder);
             Openssl("req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 1 -subj /CN=localhost").WaitForExit();
+            _server = Serve("", out _port);
+        }
+
+        private Process Serve(string options, out int port)
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            _port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _server = Openssl($"s_server -accept 127.0.0.1:{_port} -cert cert.pem -key key.pem -www -quiet");
+            Process server = Openssl($"s_server -accept 127.0.0.1:{port} -cert cert.pem -key key.pem -www -quiet {options}");
             for (int attempt = 0; ; attempt++)
             {
                 try
                 {
-                    new TcpClient("127.0.0.1", _port).Close();
-                    break;
+                    new TcpClient("127.0.0.1", port).Close();
+                    return server;
                 }
                 catch (SocketException) when (attempt < 100)
                 {
-                    _server.WaitForExit(100);
+                    server.WaitForExit(100);
                 }
             }
         }
@@ -178,6 +185,21 @@ namespace MivoRia.Tests
             Assert.False(accepted.ContainsKey("common.results.error-code"));
             Assert.True(PortTest.Valid(accepted, "ssl") && PortTest.Valid(accepted, "receive"));
             Assert.StartsWith("HTTP/1.0 200", ((EncodedDataBuffer)accepted["cp-tcp.results.metrics.response-data"]).ToString());
+        }
+
+        [Fact]
+        public void ServerOfferingOnlyTls10IsRefused()
+        {
+            Process tls10 = Serve("-tls1 -cipher DEFAULT@SECLEVEL=0", out int port);
+            try
+            {
+                Assert.Equal("common.results.error.secure-authentication-failure",
+                    PortTest.Run($"cp-tcps://localhost:{port}", "GET / HTTP/1.0\r\n\r\n", ignoreSslErrors: true)["common.results.error-code"]);
+            }
+            finally
+            {
+                tls10.Kill();
+            }
         }
 
         public void Dispose()
@@ -222,6 +244,37 @@ namespace MivoRia.Tests
                 PortTest.Run($"cp-tcp://127.0.0.1:{port}", "x")["common.results.error-code"]);
         }
 
+        /// <summary>Sockets whose TCP connect is refused; counts the clients closed.</summary>
+        private sealed class RefusingSockets : SocketServicesProvider, ISocketServicesProvider, ITcpClient
+        {
+            public int Closed;
+
+            ITcpClient ISocketServicesProvider.CreateTcpClient() => this;
+
+            public void Connect(IPEndPoint remoteEP) => throw new SocketException((int)SocketError.ConnectionRefused);
+
+            public int SendTimeout { set { } }
+
+            public int ReceiveBufferSize { set { } }
+
+            public int ReceiveTimeout { set { } }
+
+            public IStream GetStream() => throw new NotSupportedException();
+
+            public int Available => 0;
+
+            public void Close() => Closed++;
+        }
+
+        [Fact]
+        public void RefusedConnectClosesItsClient()
+        {
+            var sockets = new RefusingSockets();
+            var metric = PluginHost.Metric(PluginHost.Run(new MonitorPlugin(), "cp-tcp://127.0.0.1:9", sockets: sockets));
+            Assert.Equal("common.results.error.unknown-connect-failure", metric["common.results.error-code"]);
+            Assert.Equal(1, sockets.Closed);
+        }
+
         [Fact]
         public void UnresolvableName() =>
             Assert.Equal("common.results.error.dns-resolution-failure",
@@ -234,6 +287,16 @@ namespace MivoRia.Tests
             {
                 Assert.Equal("common.results.error.recv-timeout",
                     PortTest.Run($"cp-tcp://127.0.0.1:{server.Port}", "x")["common.results.error-code"]);
+            }
+        }
+
+        [Fact]
+        public void SendThatTimesOut()
+        {
+            using (var server = new TcpResponder(null))
+            {
+                Assert.Equal("common.results.error.send-timeout",
+                    PortTest.Run($"cp-tcp://127.0.0.1:{server.Port}", new string('x', 64 << 20))["common.results.error-code"]);
             }
         }
 

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Threading.Tasks;
 using MivoRia.Agent.Monitor.Domain.Configuration;
 using MivoRia.Agent.Monitor.Domain.DataTypes;
 using MivoRia.Agent.Monitor.Sdk.Interfaces;
@@ -267,11 +268,11 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 				tupleCreateConnectTcpClientRes = SafeCreateAndConnectTcpClient(hostNameOrAddress, address, port, isSecure);
 				measuredTiming.ConnectTiming = tupleCreateConnectTcpClientRes.Item1;
 				exception = tupleCreateConnectTcpClientRes.Item4;
+				tcpClient = tupleCreateConnectTcpClientRes.Item2;
 				if (exception != null) {
 					errorCode = tupleCreateConnectTcpClientRes.Item3;
 				}
 				else {
-					tcpClient = tupleCreateConnectTcpClientRes.Item2;
 					
 					_cancellationToken.ThrowIfCancellationRequested(); // abort if session has been canceled
 					
@@ -370,11 +371,11 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 				tupleCreateConnectUdpClientRes = SafeCreateAndConnectUdpClient(hostNameOrAddress, address, port, isSecure);
 				measuredTiming.ConnectTiming = tupleCreateConnectUdpClientRes.Item1;
 				exception = tupleCreateConnectUdpClientRes.Item4;
+				udpClient = tupleCreateConnectUdpClientRes.Item2;
 				if (exception != null) {
 					errorCode = tupleCreateConnectUdpClientRes.Item3;
 				}
 				else {
-					udpClient = tupleCreateConnectUdpClientRes.Item2;
 					
 					_cancellationToken.ThrowIfCancellationRequested(); // abort if session has been canceled
 					
@@ -481,7 +482,7 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 			});
 			
 			// Timeouts and the buffer size are applied only after a successful connect. The client
-			// is returned either way, and callers read it only when no exception was reported.
+			// is returned either way, and callers close it either way.
 			if (exception == null) {
 				// Only continue to config client if connected
 				clientSetTimeoutsFn(client);
@@ -591,10 +592,10 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 			return SafeDataRecvAndTime<IStream>(dataStream, recvBuffer, 
 			                                    (client_, recvBuffer_) => {
 				                                    var task = dataStream.ReadAsync(recvBuffer, 0, recvBuffer.Length, _cancellationToken);
-				                                    // Wait with the token throws
-				                                    // OperationCanceledException on cancellation, even
-				                                    // if the read itself ignores the token.
-				                                    task.Wait(_cancellationToken);
+				                                    // The wait throws OperationCanceledException on
+				                                    // cancellation, even if the read itself ignores the
+				                                    // token.
+				                                    WaitUnwrapped(task);
 				                                    return Tuple.Create(task.Result, recvBuffer);
 			                                    },
 			                                    fnDataAvailable);
@@ -605,7 +606,7 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 			return SafeDataRecvAndTime<IUdpClient>(udpClient, recvBuffer, 
 			                                    (client_, recvBuffer_) => {
 				                                    var task = udpClient.ReceiveAsync();
-				                                    task.Wait(_cancellationToken);
+				                                    WaitUnwrapped(task);
 				                                    // One ReceiveAsync returns one whole datagram, so
 				                                    // its length is the byte count. The preallocated
 				                                    // buffer is not used on this path.
@@ -675,8 +676,8 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 				(dataStream_, sendData_) => {
 				// The flush waits until the written bytes have been pushed to the stream before
 				// the send is counted as done.
-				dataStream.WriteAsync(sendData, 0, sendData.Length, _cancellationToken).Wait(_cancellationToken);
-				dataStream.FlushAsync(_cancellationToken).Wait(_cancellationToken);
+				WaitUnwrapped(dataStream.WriteAsync(sendData, 0, sendData.Length, _cancellationToken));
+				WaitUnwrapped(dataStream.FlushAsync(_cancellationToken));
 			});
 		}
 		
@@ -684,8 +685,15 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 			SafeUdpDataSendAndTime(IUdpClient client, byte[] sendData) {
 			return SafeDataSendAndTime<IUdpClient>(client, sendData, 
 				(client_, sendData_) => {
-				client.SendAsync(sendData, sendData.Length).Wait(_cancellationToken);
+				WaitUnwrapped(client.SendAsync(sendData, sendData.Length));
 			});
+		}
+		
+		// Waits for the task, or throws OperationCanceledException when the session is cancelled first. A
+		// failed task throws its own exception, not an AggregateException, so the callers can map it.
+		private void WaitUnwrapped(Task task) {
+			Task.WaitAny(new[] { task }, _cancellationToken);
+			task.GetAwaiter().GetResult();
 		}
 		
 		private Tuple<TimeFrame/*duration*/, ISslStream/*sslStream*/, string/*errorCode*/, Exception/*exception*/>

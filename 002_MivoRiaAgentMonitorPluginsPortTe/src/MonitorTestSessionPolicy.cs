@@ -28,7 +28,7 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor
         private const bool DefaultIgnoreSslErrorsSetting = false;
         private const int DefaultReadBufferSize = 4096;
         private const bool DefaultSecureCheckCertificateRevocationSetting = true;
-        private const SslProtocols DefaultSecureProtocolsSetting = SslProtocols.Tls11 | SslProtocols.Tls12 | SslProtocols.Default;
+        private const SslProtocols DefaultSecureProtocolsSetting = SslProtocols.Tls11 | SslProtocols.Tls12;
 
         public X509Certificate2Collection Certificates { get; private set; } = null;
         public IPPort DefaultPort { get; private set; } = DefaultPortSetting;

@@ -112,13 +112,13 @@ namespace DaveyM69.Components
                 request[0] = 0x23; // leap indicator 0, version 4, mode 3 (client)
                 DateTime originate = DateTime.UtcNow;
                 WriteTimestamp(request, 40, originate);
-                client.SendAsync(request, request.Length).Wait();
+                client.SendAsync(request, request.Length).GetAwaiter().GetResult();
 
                 byte[] reply;
                 eventSink.BeforeReceiveResponse();
                 try
                 {
-                    reply = client.ReceiveAsync().Result.Buffer;
+                    reply = client.ReceiveAsync().GetAwaiter().GetResult().Buffer;
                 }
                 finally
                 {

@@ -96,7 +96,7 @@ namespace MivoRia.Agent.Monitor.Sdk.Host
         }
     }
 
-    /// <summary>Sockets whose asynchronous calls do their work before returning a completed task.</summary>
+    /// <summary>Sockets whose asynchronous calls run on the thread pool; a failure faults the task with the socket's or stream's own exception.</summary>
     public class SocketServicesProvider : ISocketServicesProvider
     {
         public ITcpClient CreateTcpClient() => new TcpClientWrapper();
@@ -138,29 +138,31 @@ namespace MivoRia.Agent.Monitor.Sdk.Host
 
         public Stream Inner { get; }
 
-        public Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+        public Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => Task.Run(() =>
         {
             try
             {
-                return Task.FromResult(Inner.Read(buffer, offset, count));
+                return Inner.Read(buffer, offset, count);
             }
             catch (IOException ex) when (SocketErrors.IsTimeout(ex.InnerException))
             {
                 throw new IOException(ex.Message, SocketErrors.TimedOut());
             }
-        }
+        });
 
-        public Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+        public Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => Task.Run(() =>
         {
-            Inner.Write(buffer, offset, count);
-            return Task.FromResult(0);
-        }
+            try
+            {
+                Inner.Write(buffer, offset, count);
+            }
+            catch (IOException ex) when (SocketErrors.IsTimeout(ex.InnerException))
+            {
+                throw new IOException(ex.Message, SocketErrors.TimedOut());
+            }
+        });
 
-        public Task FlushAsync(CancellationToken cancellationToken)
-        {
-            Inner.Flush();
-            return Task.FromResult(0);
-        }
+        public Task FlushAsync(CancellationToken cancellationToken) => Task.Run(() => Inner.Flush());
 
         public void Close() => Inner.Close();
     }
@@ -186,21 +188,21 @@ namespace MivoRia.Agent.Monitor.Sdk.Host
 
         public int Available => _client.Available;
 
-        public Task<UdpReceiveResult> ReceiveAsync()
+        public Task<UdpReceiveResult> ReceiveAsync() => Task.Run(() =>
         {
             IPEndPoint remote = null;
             try
             {
                 byte[] data = _client.Receive(ref remote);
-                return Task.FromResult(new UdpReceiveResult(data, remote));
+                return new UdpReceiveResult(data, remote);
             }
             catch (SocketException ex) when (SocketErrors.IsTimeout(ex))
             {
                 throw SocketErrors.TimedOut();
             }
-        }
+        });
 
-        public Task<int> SendAsync(byte[] datagram, int bytes) => Task.FromResult(_client.Send(datagram, bytes));
+        public Task<int> SendAsync(byte[] datagram, int bytes) => Task.Run(() => _client.Send(datagram, bytes));
 
         public void Close() => _client.Close();
     }
