@@ -9,6 +9,9 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using MivoRia.Common.Server.Monitor;
+using MivoRia.Hawk.Agent.Service.Api.Interfaces;
+using MivoRia.Hawk.Agent.Service.Api.Models;
+using MivoRia.Hawk.Agent.Service.Api.Servers;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -177,6 +180,21 @@ namespace MivoRia.Tests
         }
     }
 
+    public class TestMediatorTests
+    {
+        [Fact]
+        public void TestListIsTakenWhenItIsAsked()
+        {
+            var mediator = new TestMediator(new TestTransactionSharedState(), new ErrorAccumulator(), null);
+            Func<ITest> newTest = () => new Test().Initialize("token", "ping", "http://127.0.0.1", new List<string> { "http://127.0.0.1" },
+                true, false, false, null, null, new Dictionary<string, string>());
+            mediator.AddTest("token", newTest());
+            IEnumerable<ITestStatus> listed = mediator.GetResults("token");
+            mediator.AddTest("token", newTest());
+            Assert.Single(listed);
+        }
+    }
+
     [Collection(NodeServiceCollection.Name)]
     public class ApiTestRequestErrorTests
     {
@@ -275,6 +293,17 @@ namespace MivoRia.Tests
             Assert.True(ApiTests.Eventually(() => ApiTests.Id(posted = ApiTests.Post(_api,
                 "{\"testType\":\"dns-direct\",\"testUrl\":\"cp_mock_data\",\"post_data\":\"cp_host_dns_primary\"}")) != null));
             Assert.Equal(0, (int)posted["errors"][0]["code"]);
+        }
+
+        [Fact]
+        public void DnsDirectOfAnUnsetNameIsReportedAndSkipped()
+        {
+            Func<IEnumerable<string>> listed = () => _api.Json(HttpMethod.Get, "tests")["results"]["dictionary"].Select(test => (string)test["TestId"]).ToList();
+            IEnumerable<string> before = listed();
+            JObject posted = ApiTests.Post(_api, "{\"testType\":\"dns-direct\",\"testUrl\":\"cp_cc_autoinstall_publisher\",\"post_data\":\"127.0.0.1\"}");
+            Assert.Contains(posted["errors"], error => (int)error["code"] == 404 && ((string)error["message"]).Contains("not a valid Uri"));
+            // The test that ran no URL still answers, and is removed by that answer.
+            Assert.Equal(HttpStatusCode.OK, _api.Send(HttpMethod.Get, "tests/" + listed().Except(before).Single()).StatusCode);
         }
     }
 }

@@ -9,6 +9,7 @@ using System.Text;
 using System.Security.Cryptography;
 using Mivoria.Hawk.Agent.Common;
 using MivoRia.Common.Shared.Core.Utility;
+using MivoRia.Hawk.Agent.Service.Api.Models;
 using MivoRia.Hawk.Agent.Service.Api.Servers;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -168,6 +169,16 @@ namespace MivoRia.Tests
         }
     }
 
+    public class NetworkModelTests
+    {
+        [Fact]
+        public void DnsSettingsCompareEveryFieldAndAConfigWithoutAddressPrints()
+        {
+            Assert.NotEqual(new DnsConfiguration { use_local_dns_server = true }, new DnsConfiguration());
+            Assert.Contains("IP:", new NetworkConfig { Dns = new DnsConfiguration() }.ToString());
+        }
+    }
+
     [Collection(NodeServiceCollection.Name)]
     public class ApiErrorHandlingTests
     {
@@ -248,6 +259,10 @@ namespace MivoRia.Tests
             HttpResponseMessage options = _api.Send(new HttpMethod("OPTIONS"), "any/path/at/all");
             Assert.Equal(HttpStatusCode.Accepted, options.StatusCode);
             AssertCors(options);
+
+            var request = new HttpRequestMessage(HttpMethod.Get, "network");
+            request.Headers.Add("Origin", "http://other.example");
+            Assert.False(_api.Client.SendAsync(request).Result.Headers.Contains("Access-Control-Allow-Origin"));
         }
     }
 }

@@ -10,7 +10,7 @@ while [ $# -gt 0 ]; do
     -url=*) url=${1#*=} ;;
     -api_url=*) api_url=${1#*=} ;;
     -ping_attempts=*) attempts=${1#*=} ;;
-    -post_data) shift; dns_server=$1 ;;
+    -post_data=*) dns_server=${1#*=} ;;
     -CommonHttpProxyServerHost=*) proxy_host=${1#*=} ;;
     -CommonHttpProxyServerHostPort=*) proxy_port=${1#*=} ;;
   esac

@@ -21,6 +21,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
         /// Limit concurrent test executions.
         /// </summary>
         private static Semaphore _ConcurrentTestSemaphore = null;
+        private static readonly object _ConcurrentTestSemaphoreLock = new object();
 
 
         /// <summary>
@@ -106,8 +107,10 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
             Logger = loggerWrapper;
             NetworkMediator = networkMediator;
 
-            // The semaphore and wait time are static and set by the first actor constructed. Later
-            // changes to the settings have no effect while the process runs.
+            // The semaphore and wait time are static and set by the first actor constructed, under
+            // a lock so that actors built at once make one semaphore. Later changes to the
+            // settings have no effect while the process runs.
+            lock (_ConcurrentTestSemaphoreLock)
             if (_ConcurrentTestSemaphore == null)
             {
                 //The default semaphore-limit is 2  (just a nice, low temporary value).  

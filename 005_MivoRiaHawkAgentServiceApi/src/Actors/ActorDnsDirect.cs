@@ -60,9 +60,8 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
 
                 if (ipAddress != null)
                 {
-                    // The option is written as a space-separated flag, unlike the "=" form used
-                    // for ping attempts.
-                    AdditionalCommandLineOptions = string.Format("-post_data {0}", ipAddress.ToString());
+                    // The option takes the "=" form, as every other option of the tester does.
+                    AdditionalCommandLineOptions = string.Format("-post_data={0}", ipAddress.ToString());
                     isOK = true;
                 }
                 if (!isOK)
@@ -102,9 +101,17 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
             List<string> removeUs = new List<string>();
             foreach (var testUrl in testUrlCopy)
             {
-                // Throws UriFormatException for a test URL that is not absolute. Canonical URLs
-                // that came from config were never checked with TryCreate.
-                var uri = new Uri(testUrl);
+                // A test URL that is not absolute, such as a bare host name or an empty setting
+                // behind a canonical URL, is reported and skipped; the other URLs still run.
+                Uri uri;
+                if (!Uri.TryCreate(testUrl, UriKind.Absolute, out uri))
+                {
+                    var err = new ErrorEntry { code = 404, message = string.Format("The testUrl {0} is not a valid Uri. No DNS direct test will be executed for it.", testUrl) };
+                    ErrorAccumulator.Errors.Add(err);
+                    Logger.Error(err);
+                    removeUs.Add(testUrl);
+                    continue;
+                }
                 IPAddress address;
                 if (IPAddress.TryParse(uri.Host, out address))
                 {

@@ -164,8 +164,8 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
 
 
         /// <summary>
-        /// exePath is not used. A PID that no longer exists has exited; one that is no longer
-        /// accessible counts as not exited.
+        /// exePath is not used. A PID that no longer exists has exited; so has one that is no
+        /// longer accessible.
         /// </summary>
         private static void ProcessHasExitedPartial(int pid, string exePath, ref bool exited)
         {
@@ -190,6 +190,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                  *      This is really a case where we queried the last PID that we started
                  *      and the process exited early.
                  */
+                exited = true;
             }
         }
 

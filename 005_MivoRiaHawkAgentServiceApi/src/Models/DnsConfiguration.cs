@@ -53,6 +53,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Models
             // null lists also count as equal.
             return (use_dns_client == other.use_dns_client)
                    && (has_local_dns_server == other.has_local_dns_server)
+                   && (use_local_dns_server == other.use_local_dns_server)
                    && (use_dhcp_dns_addresses == other.use_dhcp_dns_addresses)
                    && string.Equals(ip_addresses, other.ip_addresses, StringComparison.InvariantCultureIgnoreCase);
         }

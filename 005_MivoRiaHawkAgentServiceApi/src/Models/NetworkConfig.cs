@@ -20,13 +20,12 @@ namespace MivoRia.Hawk.Agent.Service.Api.Models
         public IProxyConfig OldStyleProxyConfig { get; set; }
 
         /// <summary>
-        /// Null members other than IpAddress simply print as empty, but IpAddress.ToString() is
-        /// called directly, so it must be set or this throws NullReferenceException.
+        /// Null members, IpAddress among them, print as empty.
         /// </summary>
         public override string ToString() => $"Proxy:{this.Proxy}{Environment.NewLine}" +
                                              $"Dns:{this.Dns}{Environment.NewLine}" +
                                              $"Wifi:{this.Wifi}{Environment.NewLine}" +
                                              $"OldProxyStyle:{this.OldStyleProxyConfig}{Environment.NewLine}" +
-                                             $"IP:{this.IpAddress.ToString()}";
+                                             $"IP:{this.IpAddress}";
     }
 }

@@ -67,13 +67,11 @@ namespace MivoRia.Hawk.Agent.Service.Api.Models
         }
 
         /// <summary>
-        /// Resetting ChangeId first lets the next BeginTransaction succeed; after that the timer is
-        /// disposed and both configs are dropped.
+        /// The timer is disposed and both configs are dropped before ChangeId is reset, so the
+        /// state of a transaction that the next BeginTransaction opens is left alone.
         /// </summary>
         public void Clear()
         {
-            ChangeId = null;
-
             if (TransactionTimer != null)
             {
                 TransactionTimer.Dispose();
@@ -83,6 +81,8 @@ namespace MivoRia.Hawk.Agent.Service.Api.Models
             NextNetworkConfig = null;
 
             LastNetworkConfig = null;
+
+            ChangeId = null;
         }
 
     }

@@ -194,14 +194,13 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers {
 
       IEnumerable<String> staticUriAddresses = null;
       if(ipAddresses != null && ipAddresses.Count() > 0) {
-        // String.Replace swaps every occurrence of the host text, including any in the path or
-        // query, not only the authority part.
-        staticUriAddresses = ipAddresses.Select(item => staticUri.ToString().Replace(staticUri.Host, item));
+        // Only the host is replaced; UriBuilder puts an IPv6 address in brackets.
+        staticUriAddresses = ipAddresses.Select(item => new UriBuilder(staticUri) { Host = item }.Uri.ToString());
       }
       UnionLists(ref dynamicAddresses, staticUriAddresses);
 
       if(hostNames != null && hostNames.Count() > 0) {
-        staticUriAddresses = hostNames.Select(item => staticUri.ToString().Replace(staticUri.Host, item));
+        staticUriAddresses = hostNames.Select(item => new UriBuilder(staticUri) { Host = item }.Uri.ToString());
       }
       UnionLists(ref dynamicAddresses, staticUriAddresses);
       _LoggerWrapper.Info(() => $"dynamicAddresses={dynamicAddresses?.Aggregate((a, b) => $"{a}, {b}")}");
@@ -234,8 +233,8 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers {
     }
 
     private void MonitorAgentServiceInterlude() {
-      new Thread(async () => {
-        await MonitorAgentService();
+      new Thread(() => {
+        MonitorAgentService().GetAwaiter().GetResult();
       }) { Name = "Monitor HawkSyntheticNodeService", Priority = ThreadPriority.BelowNormal }.Start();
     }
 
@@ -325,7 +324,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers {
             if(!httpExceptionReported) {
               ErrorEntry error = new ErrorEntry() {
                 code = 500,
-                message = $"Unable to connect to the monitor service. {hreE.InnerException.Message}"
+                message = $"Unable to connect to the monitor service. {(hreE.InnerException ?? hreE).Message}"
               };
               errorAccumulator?.Errors.Add(error);
               _LoggerWrapper.Error(error);

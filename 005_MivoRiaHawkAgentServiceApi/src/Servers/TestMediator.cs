@@ -114,8 +114,9 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers
                 test.TestExecutionId.Value.ToString() + ".log"
                 );
 
-            // File work runs outside the lock so slow disk writes do not block other callers; the
-            // test object is still shared and may change while it is serialized.
+            // File work runs outside the shared lock so slow disk writes do not block other
+            // callers; the test's own lock lets one of its instances write the file at a time.
+            lock (test)
             using (StreamWriter file = File.CreateText(test.TestPath))
             {
                 JsonSerializer serializer = new JsonSerializer();
@@ -218,7 +219,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers
                 {
                     code = 2,
 
-                    message = test.TestUrls.Aggregate((a, b) => string.Format("{0}, {1}", a, b))
+                    message = string.Join(", ", test.TestUrls)
                 };
 
                 _Logger.Warning(error2);
@@ -309,8 +310,8 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers
                     return results;
                 }
 
-                // The projection is lazy and runs after the lock is released, so enumerating the
-                // result reads the dictionary without the lock.
+                // The projection is copied into a list while the lock is held, so the caller
+                // enumerates a snapshot rather than the shared dictionary.
                 results = tests
                     .Select(test =>
                         new TestStatus()
@@ -323,7 +324,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers
 
                             CompletedTests = test.Value.ProcessIds == null ? 0 : test.Value.ProcessIds.Count(p => p == -1)
                         }
-                        );
+                        ).ToList();
             }
 
             return results;
