@@ -138,33 +138,28 @@ namespace MivoRia.Agent.Monitor.Sdk.Host
 
         public Stream Inner { get; }
 
-        public Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => Task.Run(() =>
-        {
-            try
-            {
-                return Inner.Read(buffer, offset, count);
-            }
-            catch (IOException ex) when (SocketErrors.IsTimeout(ex.InnerException))
-            {
-                throw new IOException(ex.Message, SocketErrors.TimedOut());
-            }
-        });
+        public Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
+            Run(() => Inner.Read(buffer, offset, count));
 
-        public Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => Task.Run(() =>
-        {
-            try
-            {
-                Inner.Write(buffer, offset, count);
-            }
-            catch (IOException ex) when (SocketErrors.IsTimeout(ex.InnerException))
-            {
-                throw new IOException(ex.Message, SocketErrors.TimedOut());
-            }
-        });
+        public Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
+            Run(() => { Inner.Write(buffer, offset, count); return 0; });
 
         public Task FlushAsync(CancellationToken cancellationToken) => Task.Run(() => Inner.Flush());
 
         public void Close() => Inner.Close();
+
+        /// <summary>Runs the stream call on the thread pool; a socket timeout is reported as TimedOut.</summary>
+        private static Task<T> Run<T>(Func<T> call) => Task.Run(() =>
+        {
+            try
+            {
+                return call();
+            }
+            catch (IOException ex) when (SocketErrors.IsTimeout(ex.InnerException))
+            {
+                throw new IOException(ex.Message, SocketErrors.TimedOut());
+            }
+        });
     }
 
     public class SslStreamWrapper : StreamWrapper, ISslStream
