@@ -25,8 +25,6 @@ namespace MivoRia.Agent.Monitor.Plugins.NtpTestMonitor
             // CurrentMetric is read.
             base.Get(url);
 
-            Timestamp currentTimestamp = CurrentTimestamp;
-
             NtpMetrics currentMetric = CurrentMetric;
 
             currentMetric.Address = HostAddress;

@@ -76,7 +76,7 @@ namespace MivoRia.Agent.Monitor.Plugins.NtpTestMonitor
                     address = resolveOutput.Item2;
 
 
-                    RemoteSNTPServer host = new RemoteSNTPServer(address.ToString(), (int)port);
+                    RemoteSNTPServer host = new RemoteSNTPServer(address.ToString(), port);
 
                     // Policy must be set by Initialize before Get, because the timeout is read
                     // from it here.
