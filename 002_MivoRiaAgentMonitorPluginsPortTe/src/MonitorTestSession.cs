@@ -80,7 +80,7 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 
 			// register a callback to be notified when the token is cancelled
 			_cancellationToken.Register(() => {
-				Log.Debug($"{nameof(MonitorTestSession)}{nameof(DoGet)} (PORT-TCP/PORT-UDP) - Token " +
+				Log.Debug($"{nameof(MonitorTestSession)}{nameof(DoGet)} ({Constants.ShortMonitorName}) - Token " +
 				          $"cancellation signaled");
 			});
 		}
@@ -92,8 +92,7 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 			base.Get(url);
 			// The step timing covers the whole of DoGet, including DNS, connect, TLS, send and
 			// receive.
-			var testResult = Context.TimingProvider.TimeExecution(() => DoGet(url));
-			CurrentStep.StepTiming = testResult;
+			CurrentStep.StepTiming = Context.TimingProvider.TimeExecution(() => DoGet(url));
 		}
 
 		private void DoGet(Uri url) {
@@ -201,11 +200,11 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 					if (errorCode != "common.results.error.other.too-much-time") {
 						LogInfoException(() => {
 							return Tuple.Create($"{nameof(MonitorTestSession)}{nameof(DoGet)} " +
-													$"(PORT-TCP/PORT-UDP)", exception);
+													$"({Constants.ShortMonitorName})", exception);
 						});
 					}
 					else {
-						Log.Info($"{nameof(MonitorTestSession)}{nameof(DoGet)} (PORT-TCP/PORT-UDP) - " +
+						Log.Info($"{nameof(MonitorTestSession)}{nameof(DoGet)} ({Constants.ShortMonitorName}) - " +
 						         $"test run canceled");
 					}
 				}
@@ -436,15 +435,13 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 				Action<T> clientSetTimeoutsFn) {
 			string errorCode = null;
 			Exception exception = null;
-			var createResult = Tuple.Create(TimeFrame.Invalid, default(T));
 
 			var client = createClientFn();
-			TimeFrame duration = TimeFrame.Invalid;
 			
 			// Connect with server
 			IPEndPoint endpoint = new IPEndPoint(address, (int)port);
 			// The measured duration covers only the connect call, not the creation of the client.
-			duration = Context.TimingProvider.TimeExecution(() => {
+			TimeFrame duration = Context.TimingProvider.TimeExecution(() => {
 				try {
 					_cancellationToken.ThrowIfCancellationRequested();
 							
@@ -488,9 +485,7 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 				clientSetTimeoutsFn(client);
 			}
 
-			createResult = Tuple.Create(duration, client);
-
-			return Tuple.Create(createResult.Item1, createResult.Item2, errorCode, exception);
+			return Tuple.Create(duration, client, errorCode, exception);
 		}
 
 		private Tuple<TimeFrame/*duration*/, ITcpClient/*tcpClient*/, string/*errorCode*/, Exception/*exception*/>
@@ -500,9 +495,9 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 				(client_, endpoint_) => { client_.Connect(endpoint_); },
 				(client_) => 
 				{
-					client_.SendTimeout = (int)(Policy.SendAndReceiveTimeout);
+					client_.SendTimeout = (int)Policy.SendAndReceiveTimeout;
 					client_.ReceiveBufferSize = Policy.ReadBufferSize;
-					client_.ReceiveTimeout = (int)(Policy.SendAndReceiveTimeout);
+					client_.ReceiveTimeout = (int)Policy.SendAndReceiveTimeout;
 				});
 		}
 
@@ -513,8 +508,8 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 				(client_, endpoint_) => { client_.Connect(endpoint_); },
 				(client_) => 
 				{
-					client_.Client.SendTimeout = (int)(Policy.SendAndReceiveTimeout);
-					client_.Client.ReceiveTimeout = (int)(Policy.SendAndReceiveTimeout);
+					client_.Client.SendTimeout = (int)Policy.SendAndReceiveTimeout;
+					client_.Client.ReceiveTimeout = (int)Policy.SendAndReceiveTimeout;
 				});
 		}
 		
@@ -620,7 +615,6 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 			T client, byte[] sendData, Action<T, byte[]> clientSendFn) {
 			string errorCode = null;
 			Exception exception = null;
-			int sendSize = 0;
 			
 			var timeFrame = Context.TimingProvider.TimeExecution(() => {
 				// Send some data
@@ -665,9 +659,7 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 			});
 			
 			// sendSize is the full payload length whether or not the send completed.
-			sendSize = sendData.Length;
-			
-			return Tuple.Create(timeFrame, sendSize, errorCode, exception);
+			return Tuple.Create(timeFrame, sendData.Length, errorCode, exception);
 		}
 
 		private Tuple<TimeFrame /*duration*/, int/*sendSize*/, string/*errorCode*/, Exception/*exception*/>
@@ -714,10 +706,9 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 					foreach (X509Certificate certificate in localCerts_) {
 						_cancellationToken.ThrowIfCancellationRequested();
 						
-						var issuer = certificate.Issuer;
 						// Issuers are matched by exact string comparison of the certificate's
 						// Issuer text against the acceptable list.
-						if (Array.IndexOf(acceptableIssuers_, issuer) != -1) {
+						if (Array.IndexOf(acceptableIssuers_, certificate.Issuer) != -1) {
 							
 							return certificate;
 						}
@@ -751,10 +742,9 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 						Policy.DefaultEncryptionPolicy);
 
 					// Start the negotiation process by authenticating
-					var certs = Policy.Certificates;
 					// The host name passed here is the name the server certificate is checked
 					// against, so it must be the name from the URL, not the resolved address.
-					sslStream.AuthenticateAsClient(hostName, certs, Policy.DefaultSecureProtocols,
+					sslStream.AuthenticateAsClient(hostName, Policy.Certificates, Policy.DefaultSecureProtocols,
 					                               Policy.DefaultSecureCheckCertificateRevocation);
 				}
 				catch (AuthenticationException authEx) {
@@ -922,14 +912,14 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor {
 		private Tuple<string/*hostNameOrAddress*/, IPPort/*port*/, bool/*tls*/, bool/*udp*/> GetSettingsFromUrl(Uri url) {
 			// The scheme selects the mode: "cp-tcps" means TCP with TLS, "cp-udp" means UDP, and
 			// any other scheme means plain TCP. TLS and UDP are never both set by the scheme.
-			bool secure = url.Scheme == "cp-tcps";
+			bool secure = url.Scheme == Constants.MonitorSecureSchemeId;
 			IPPort port = (IPPort) url.Port;
 			// When the URL carries no usable port, the policy default is used, with the secure
 			// default for TLS.
 			if (port == IPPort.Undefined) {
 				port = secure ? Policy.DefaultSecurePort : Policy.DefaultPort;
 			}
-			bool udp = url.Scheme == "cp-udp";
+			bool udp = url.Scheme == Constants.MonitorUdpSchemeId;
 			
 			// DnsSafeHost drops the brackets around an IPv6 literal, so the value can go straight
 			// to the DNS provider.

@@ -1,6 +1,3 @@
-using Milliseconds = MivoRia.Agent.Monitor.Domain.DataTypes.Milliseconds;
-using Seconds = MivoRia.Agent.Monitor.Domain.DataTypes.Seconds;
-
 namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor
 {
 

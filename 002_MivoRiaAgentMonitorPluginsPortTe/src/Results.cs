@@ -1,5 +1,3 @@
-using Milliseconds = MivoRia.Agent.Monitor.Domain.DataTypes.Milliseconds;
-
 namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor
 {
     using global::MivoRia.Agent.Monitor.Domain.DataTypes;

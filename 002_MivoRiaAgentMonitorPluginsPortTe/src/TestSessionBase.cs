@@ -74,9 +74,7 @@ namespace MivoRia.Agent.Monitor.Plugins.PortTestMonitor
 
             // The begin time is taken at construction, so the test time frame also counts setup
             // done before the first Get.
-            var testBeginTimestamp = CurrentTimestamp;
-
-            _results = TestResults.Create(testBeginTimestamp);
+            _results = TestResults.Create(CurrentTimestamp);
         }
     }
 }
