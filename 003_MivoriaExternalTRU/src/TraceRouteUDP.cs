@@ -4,12 +4,12 @@ namespace Mivoria.ExternalTRU
 {
     public class TraceRouteUDP
     {
-        const string m_TRU = "libTraceRouteUdp.so";
+        const string TraceRouteUdpLibrary = "libTraceRouteUdp.so";
 
-        [DllImport(m_TRU, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(TraceRouteUdpLibrary, CallingConvention = CallingConvention.Cdecl)]
         internal static extern int init_tru();
 
-        [DllImport(m_TRU, CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(TraceRouteUdpLibrary, CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.I4)]
         internal static extern int main_function([In, MarshalAs(UnmanagedType.I4)] int argc, [In, MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr, SizeParamIndex = 0)] string[] argv, [In, MarshalAs(UnmanagedType.I4)] int timeout, [In, Out, MarshalAs(UnmanagedType.U4)] ref uint length, [In, Out] ref IntPtr byteArray, [In, Out, MarshalAs(UnmanagedType.I4)] ref int exited);
 
@@ -21,43 +21,43 @@ namespace Mivoria.ExternalTRU
 
         public static Tuple<string, bool> main_func(string[] argv, int timeout)
         {
-            IntPtr out_string = IntPtr.Zero;
-            string program_name = Environment.GetCommandLineArgs()[0]; // name of executable
-            string in_string = string.Empty;
+            IntPtr outputBuffer = IntPtr.Zero;
+            string programName = Environment.GetCommandLineArgs()[0]; // name of executable
+            string output = string.Empty;
             int retval = -4;
             int exited = 0;
 
             try
             {
-                int len = 1 + argv.Length; // adding the program_name
+                int len = 1 + argv.Length; // adding the program name
                 string[] args = new string[len];
 
-                int nxtidx = 1;
+                int nextIndex = 1;
                 for (int idx = 1; idx < len; idx++)
                 {
                     // Quotes are stripped, and an argument left empty is skipped, so an input of
                     // "\"\"" never reaches the library.
-                    string modInput = argv[idx - 1].Replace("\"", string.Empty);
-                    if (modInput == string.Empty)
+                    string argument = argv[idx - 1].Replace("\"", string.Empty);
+                    if (argument == string.Empty)
                     {
                         continue;
                     }
                     else
                     {
-                        args[nxtidx++] = modInput;
+                        args[nextIndex++] = argument;
                     }
                 }
-                args[0] = program_name;
+                args[0] = programName;
                 // This trims unused slots. For example, three inputs with one empty give len 4 and
-                // nxtidx 3, so the array shrinks to 3 entries.
-                Array.Resize<string>(ref args, nxtidx);
-                uint ln = 0;
-                // argc is nxtidx, the count after empty arguments are dropped. SizeParamIndex 0
+                // nextIndex 3, so the array shrinks to 3 entries.
+                Array.Resize(ref args, nextIndex);
+                uint length = 0;
+                // argc is nextIndex, the count after empty arguments are dropped. SizeParamIndex 0
                 // makes the marshaller size argv from it, so the two must match.
-                retval = main_function(nxtidx, args, timeout, ref ln, ref out_string, ref exited);
+                retval = main_function(nextIndex, args, timeout, ref length, ref outputBuffer, ref exited);
                 if (retval == 0)
                 {
-                    in_string = Marshal.PtrToStringAnsi(out_string);
+                    output = Marshal.PtrToStringAnsi(outputBuffer);
                 }
             }
             finally
@@ -66,11 +66,11 @@ namespace Mivoria.ExternalTRU
                 // freeing.
                 if (retval == 0)
                 {
-                    Marshal.FreeHGlobal(out_string);
+                    Marshal.FreeHGlobal(outputBuffer);
                 }
             }
             // If the call did not return 0, the text stays empty.
-            return Tuple.Create(in_string, exited != 0);
+            return Tuple.Create(output, exited != 0);
         }
     }
 }
