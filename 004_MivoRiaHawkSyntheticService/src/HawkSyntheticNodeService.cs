@@ -261,10 +261,8 @@ namespace MivoRia.Hawk.Synthetic.Service
         /// </summary>
         private void InitializeAllSingletonsAndJobs()
         {
-            Logger log = Log;
-
             // MUST BE FIRST TO CHECK FOR UNIQUE SERVICE INSTANCE
-            TemporaryManualContainerSingleton.Init(log);
+            TemporaryManualContainerSingleton.Init(Log);
             CommonConfiguration.Init(Log);
 
             // PLEASE DO NOT ADD ANYTHING BEFORE THIS LINE.
@@ -274,7 +272,7 @@ namespace MivoRia.Hawk.Synthetic.Service
 
             // This gets displayed because the assembly is not fully loaded,
             //   but it does no harm and cannot be any earlier.
-            log?.Info($"{ClassName}.{nameof(InitializeAllSingletonsAndJobs)} - PLEASE IGNORE THE \"Win32Exception - Access is denied for _dictionaryProcessIdToProcessorTime\" BELOW. It is normal behavior.");
+            Log?.Info($"{ClassName}.{nameof(InitializeAllSingletonsAndJobs)} - PLEASE IGNORE THE \"Win32Exception - Access is denied for _dictionaryProcessIdToProcessorTime\" BELOW. It is normal behavior.");
 
             // Called with true and run synchronously before any other job is created.
             MonitorJob.Instance.DoWork(true);
@@ -297,7 +295,7 @@ namespace MivoRia.Hawk.Synthetic.Service
                 isSyntheticNetworkTypeEnterprise = config.IsSyntheticNetworkTypeEnterprise;
                 // If Log is null when config is present, this call throws, because it does not use
                 // the null-conditional operator.
-                log.Info(
+                Log.Info(
                     $"{nameof(HawkSyntheticNodeService)}.{nameof(InitializeAllSingletonsAndJobs)} - " +
                     $"received config data: cores={coresPerMachine}, " +
                     $"browser-monitor-set={monitorSetBrowser?.MonitorTypeBitFlags.ToString() ?? string.Empty}, " +
@@ -326,7 +324,7 @@ namespace MivoRia.Hawk.Synthetic.Service
             }
             if (nonBrowserSchedJob != null)
             {
-                log.Info($"{nameof(HawkSyntheticNodeService)}.{nameof(InitializeAllSingletonsAndJobs)} - activating {nonBrowserSchedJob.GetType().Name}");
+                Log.Info($"{nameof(HawkSyntheticNodeService)}.{nameof(InitializeAllSingletonsAndJobs)} - activating {nonBrowserSchedJob.GetType().Name}");
             }
 
             InitNonBrowserMonitorAndInternalJobs(jobPool, ieManagerJob, chromeManagerJob, nonBrowserSchedJob);
@@ -358,8 +356,6 @@ namespace MivoRia.Hawk.Synthetic.Service
                 return Tuple.Create(ieManagerJob, chromeManagerJob);
             }
 
-            Logger log = Log;
-
             // Chrome is started only when its scheduler flag is active and the monitor set targets
             // at least one Chrome or streaming monitor type.
             if (ScheduleServerRequestJob.IsBrowserChromeActive && SyntheticNodeUtility.AreAnyMonitorTypeBitFlagsTargeted(
@@ -379,7 +375,7 @@ namespace MivoRia.Hawk.Synthetic.Service
                     jobPool.Add(ChromeBrowserAutoInstall.Init());
                 }
 
-                log.Info(
+                Log.Info(
                     $"{nameof(HawkSyntheticNodeService)}.{nameof(InitBrowserMonitorJobs)} - " +
                     $"initialized SNB-CHROME jobs");
             }
@@ -389,16 +385,16 @@ namespace MivoRia.Hawk.Synthetic.Service
             if (!SyntheticNodeUtility.AllowBrowserInstanceToMakeRequests &&
                 (ieManagerJob != null || chromeManagerJob != null))
             {
-                int _max;
+                int maxProcesses;
                 int countIE     = ieManagerJob?    .MaxProcessesActual ?? 0;
                 int countChrome = chromeManagerJob?.MaxProcessesActual ?? 0;
                 if (ieManagerJob != null && countIE != countChrome)
                 {
-                    log?.Warn($"MaxProcessesActual of {nameof(IEBrowserManagerJob)} and {nameof(ChromeBrowserManagerJob)} are difference, IE: {countIE}, Chrome: {countChrome}");
+                    Log?.Warn($"MaxProcessesActual of {nameof(IEBrowserManagerJob)} and {nameof(ChromeBrowserManagerJob)} are difference, IE: {countIE}, Chrome: {countChrome}");
                 }
-                _max = Math.Max(countIE, countChrome);
+                maxProcesses = Math.Max(countIE, countChrome);
                 // The cast to byte wraps around for counts above 255.
-                var schedSvcRequestJob = ScheduleServerRequestJob.Init(false, (byte)_max, -1);
+                var schedSvcRequestJob = ScheduleServerRequestJob.Init(false, (byte)maxProcesses, -1);
                 jobPool.Add(schedSvcRequestJob);
 
                 schedSvcRequestJob.ChromeManagerJob = chromeManagerJob;
@@ -414,7 +410,7 @@ namespace MivoRia.Hawk.Synthetic.Service
         /// </summary>
         private Tuple<SyntheticNodeConfigurationJob, SyntheticNodeConfigurationData> InitDynamicConfig(BrowserVersionsJob browserVersionsJob)
         {
-            var result = SyntheticNodeConfigurationJob.Init();
+            var configurationJob = SyntheticNodeConfigurationJob.Init();
 
             // Dynamic configuration and browser versions stuff needs to be initialized before the synthetic node config
             browserVersionsJob.InitializeConfiguration();
@@ -425,7 +421,7 @@ namespace MivoRia.Hawk.Synthetic.Service
 
             try
             {
-                result.InitializeConfiguration();
+                configurationJob.InitializeConfiguration();
 
                 configData = SyntheticNodeConfigurationJob.ConfigurationDataCurrent;
                 var sntype = configData?.SyntheticNetworkType ?? AvailableSyntheticNetworkType.Unknown;
@@ -433,7 +429,7 @@ namespace MivoRia.Hawk.Synthetic.Service
                 // Unknown when no configuration has been loaded yet.
                 CommonConfiguration.InitGatewayServerOverrides(sntype, Log);
 
-                result.DoWork();
+                configurationJob.DoWork();
 
                 // Read again because DoWork can replace the current configuration data.
                 configData = SyntheticNodeConfigurationJob.ConfigurationDataCurrent;
@@ -443,7 +439,7 @@ namespace MivoRia.Hawk.Synthetic.Service
                 Log?.Exception(ex);
             }
 
-            return Tuple.Create(result, configData ?? SyntheticNodeConfigurationJob.ConfigurationDataCurrent);
+            return Tuple.Create(configurationJob, configData ?? SyntheticNodeConfigurationJob.ConfigurationDataCurrent);
         }
 
         private void InitEvents()
@@ -531,10 +527,10 @@ namespace MivoRia.Hawk.Synthetic.Service
 
                 // Below are fairly critical jobs
 
-                FeederContentZoneJob FeederContentZoneJob = FeederContentZoneJob.Init(false, false, true);
-                FeederContentZoneJob.JobNext = FeederHostCollectionBlacklistJob.Init(false, false, true);
+                var feederContentZoneJob = FeederContentZoneJob.Init(false, false, true);
+                feederContentZoneJob.JobNext = FeederHostCollectionBlacklistJob.Init(false, false, true);
                 FeederHostCollectionBlacklistJob.Instance.JobNext = FeederRouterHostJob.Init(false, false, true);
-                jobPool.Add(FeederContentZoneJob);
+                jobPool.Add(feederContentZoneJob);
 
                 // Internal division variables are used by api feeder
                 var divVarCacheJob = DivisionGlobalVariableDataCacheJob.Init(AvailableApplicationType.SyntheticNode);
@@ -674,8 +670,8 @@ namespace MivoRia.Hawk.Synthetic.Service
         /// </summary>
         private void WithSuspendedProcessesNamed(string processName, Action<Process> action)
         {
-            var launcherProcs = Process.GetProcessesByName(processName);
-            foreach (var proc in launcherProcs)
+            var processes = Process.GetProcessesByName(processName);
+            foreach (var proc in processes)
             {
                 try
                 {
