@@ -87,7 +87,7 @@ namespace MivoRia.Hawk.Agent.Service.Api {
         public const string PingAttempts = "pingAttempts";
 
         // common proxy values
-        public const string cpHostProxy = "cp_host_proxy";
+        public const string CpHostProxy = "cp_host_proxy";
 
         public const string CurrentUser = null;
         public const string InteractiveUser = "cpuser";
@@ -141,7 +141,7 @@ namespace MivoRia.Hawk.Agent.Service.Api {
         public const string HeaderHawkSyntheticNodeVersion = "Cp-Hawk-Synthetic-Node-Version";
 
         // performance values
-        public const int DefaultMaxmimumConcurrentlyExecutingTests = 2;
+        public const int DefaultMaximumConcurrentlyExecutingTests = 2;
         public const int DefaultMaximumTestExecutionQueueWaitTime = 300000;
 
         public const string RequestContainer = "Autofac.ILifetimeScopeBootstrapperChildContainer";

@@ -67,7 +67,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                 string proxyConfigCommandLineOptions = "";
 
                 //For the DNS Trace tests, proxies don't matter so we don't add anything here.
-                if (!Test.TestUrl.Contains("cp_host_proxy"))
+                if (!Test.TestUrl.Contains(Constants.CpHostProxy))
                 {
                     //If the request asked that we use the ND's network setting, we ignore the values of any common timer proxy options that may be present in the job request.
                     if (Test.UseNetworkSettingsFile)
@@ -114,23 +114,23 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
             if (_ConcurrentTestSemaphore == null)
             {
                 //The default semaphore-limit is 2  (just a nice, low temporary value).  
-                int MaximumConcurrentlyExecutingTests;
+                int maximumConcurrentlyExecutingTests;
                 // The setting key is looked up exactly as spelled here, so the config file must
                 // use the same spelling. A missing or non-numeric value falls back to 2.
-                if (!int.TryParse(System.Configuration.ConfigurationManager.AppSettings["MaxmimumConcurrentlyExecutingTests"], out MaximumConcurrentlyExecutingTests))
+                if (!int.TryParse(System.Configuration.ConfigurationManager.AppSettings["MaxmimumConcurrentlyExecutingTests"], out maximumConcurrentlyExecutingTests))
                 {
-                    MaximumConcurrentlyExecutingTests = 2;
+                    maximumConcurrentlyExecutingTests = Constants.DefaultMaximumConcurrentlyExecutingTests;
                 }
                 // Initial count equals the maximum, so every slot starts free. For example, a
                 // setting of 4 lets four test processes run while a fifth waits.
-                _ConcurrentTestSemaphore = new Semaphore(MaximumConcurrentlyExecutingTests, MaximumConcurrentlyExecutingTests);
+                _ConcurrentTestSemaphore = new Semaphore(maximumConcurrentlyExecutingTests, maximumConcurrentlyExecutingTests);
 
                 //The default queue wait time is 300 seconds (5 mins)
                 if (!int.TryParse(System.Configuration.ConfigurationManager.AppSettings["MaximumTestExecutionQueueWaitTime"], out _MaximumTestExecutionQueueWaitTime))
                 {
                     // The wait time is in milliseconds, and so is any configured value. The
-                    // default 300 * 1000 = 300000 ms is five minutes.
-                    _MaximumTestExecutionQueueWaitTime = 300 * 1000;
+                    // default 300000 ms is five minutes.
+                    _MaximumTestExecutionQueueWaitTime = Constants.DefaultMaximumTestExecutionQueueWaitTime;
                 }
             }          
         }
@@ -259,10 +259,10 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                     //We start the test in the Hawk bin directory so that it can find all of the support files it needs.
                     var temporaryWorkingDirectory = "/opt/mivoria/bin";
 
-                    System.Diagnostics.ProcessStartInfo ProcessStartInfo = null;
+                    ProcessStartInfo processStartInfo = null;
                     try
                     {
-                        ProcessStartInfo = new ProcessStartInfo
+                        processStartInfo = new ProcessStartInfo
                         {
                             FileName = "/opt/mivoria/bin/snsvctest.exe",
                             Arguments = $"{commandLine} {AdditionalCommandLineOptions} {_ProxyConfigCommandLineOptions}",
@@ -291,7 +291,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                     {
                         // Passed by ref so the helper can alter the start info. A failure here is
                         // logged but the test still launches.
-                        OsDependentWork.SetEnvVars(ref ProcessStartInfo);
+                        OsDependentWork.SetEnvVars(ref processStartInfo);
                     }
                     catch (Exception e)
                     {
@@ -311,11 +311,11 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                     try
                     {
                         //We store the test process id in the Test model so that we can later terminate the test upon request
-                        Logger.Info(() => $"Executing {ProcessStartInfo.FileName} {ProcessStartInfo.Arguments}");
+                        Logger.Info(() => $"Executing {processStartInfo.FileName} {processStartInfo.Arguments}");
 
                         using (System.Diagnostics.Process p = new System.Diagnostics.Process())
                         {
-                            p.StartInfo = ProcessStartInfo;
+                            p.StartInfo = processStartInfo;
 
                             p.Start();
 

@@ -200,7 +200,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                     {
                         // The proxy lambda is evaluated again here, which can read the network
                         // settings file a second time. ":" means no proxy is configured.
-                        bool needsProxyConfig = _knownCanonicalUrlsTable["cp_host_proxy"]() != ":";
+                        bool needsProxyConfig = _knownCanonicalUrlsTable[Constants.CpHostProxy]() != ":";
                         _Test.Initialize(bearerToken, testType, testUrl, testUrls, isAsync,
                                      _HawkSyntheticNodeServiceConfig.CommonProxyUseNetworkSettingsFile == "true",
                                      needsProxyConfig,
@@ -365,9 +365,9 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                     return null;
                 }
 
-                if (testUrl.Contains("cp_host_proxy"))
+                if (testUrl.Contains(Constants.CpHostProxy))
                 {
-                    string strProxyForJustThisOne = _knownCanonicalUrlsTable["cp_host_proxy"]();
+                    string strProxyForJustThisOne = _knownCanonicalUrlsTable[Constants.CpHostProxy]();
                     // A leading ':' means the host part is empty, for example ":" or ":8080",
                     // which is treated as no proxy being configured.
                     if (strProxyForJustThisOne.IndexOf(":") == 0)
@@ -378,7 +378,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                         return null;
                     }
 
-                    return new List<string> { testUrl.Replace("cp_host_proxy", strProxyForJustThisOne) };
+                    return new List<string> { testUrl.Replace(Constants.CpHostProxy, strProxyForJustThisOne) };
                 }
 
                 // An exact match on a placeholder name.

@@ -31,7 +31,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
             string value = null;
 
             // With no pingAttempts parameter this returns false without recording an error.
-            if (Test.Parameters.TryGetValue("pingAttempts", out value))
+            if (Test.Parameters.TryGetValue(Constants.PingAttempts, out value))
             {
                 // The value must fit in a byte, 0 to 255. For example, "256" is rejected.
                 if (int.TryParse(value, out pingAttempts) && pingAttempts >= byte.MinValue && pingAttempts <= byte.MaxValue)

@@ -33,7 +33,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
             int pingAttempts = 0;
             string value = null;
 
-            if (Test.Parameters.TryGetValue("pingAttempts", out value))
+            if (Test.Parameters.TryGetValue(Constants.PingAttempts, out value))
             {
                 // The value must fit in a byte, 0 to 255. For example, "300" and "-1" are both
                 // rejected.

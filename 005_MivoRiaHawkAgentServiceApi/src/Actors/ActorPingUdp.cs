@@ -19,9 +19,9 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
             var pingAttempts = 0;
             string pingAttemptsParameter = null;
 
-            if (this.Test.Parameters.TryGetValue("pingAttempts", out pingAttemptsParameter))
+            if (this.Test.Parameters.TryGetValue(Constants.PingAttempts, out pingAttemptsParameter))
             {
-                if (int.TryParse(pingAttemptsParameter, out pingAttempts) && pingAttempts >= 0 && pingAttempts <= 255)
+                if (int.TryParse(pingAttemptsParameter, out pingAttempts) && pingAttempts >= byte.MinValue && pingAttempts <= byte.MaxValue)
                 {
                     AdditionalCommandLineOptions = string.Format("-ping_attempts={0}", pingAttempts);
                     isValid = true;
@@ -32,9 +32,9 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                     this.ErrorAccumulator.Errors.Add(new ErrorEntry()
                     {
                         code = 400,
-                        message = string.Format("{0} the pingAttempts value must be between {1} and {2}", "ValidateParameters",
-                                0,
-                                255)
+                        message = string.Format("{0} the pingAttempts value must be between {1} and {2}", nameof(ValidateParameters),
+                                byte.MinValue,
+                                byte.MaxValue)
                     });
                 }
             }

@@ -41,10 +41,10 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
                 // The process's command line is read from /proc, so this works only on Linux.
                 // Entries that cannot be read, for example because the process has already exited,
                 // are skipped by the empty catch.
-                var cmdfn = string.Format("/proc/{0}/cmdline", p.Id);
+                var cmdlineFile = string.Format("/proc/{0}/cmdline", p.Id);
                 try
                 {
-                    int snsCount = File.ReadAllLines(cmdfn).Where(line => line.Contains("HawkSyntheticNodeService.exe")).Count();
+                    int snsCount = File.ReadAllLines(cmdlineFile).Where(line => line.Contains("HawkSyntheticNodeService.exe")).Count();
                     if (snsCount > 0)
                     {
                         matched = true;
@@ -76,9 +76,9 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
             {
                 int instancePid;
 
-                if (File.Exists("/tmp/HawkSyntheticNodeService.exe.lock"))
+                if (File.Exists(Constants.SnsLockFile))
                 {
-                    if (int.TryParse(File.ReadAllText("/tmp/HawkSyntheticNodeService.exe.lock"), out instancePid))
+                    if (int.TryParse(File.ReadAllText(Constants.SnsLockFile), out instancePid))
                     {
                         Process p = Process.GetProcessById(instancePid);
                         plist = new Process[] { p };
@@ -130,16 +130,16 @@ namespace MivoRia.Hawk.Agent.Service.Api.Actors
             bool result;
             string data;
             // A failed status call is treated as not running.
-            if (!Fixme.ServiceCtl("status", serviceName, out result, out data, null) || !result)
+            if (!ServiceControl.ServiceCtl("status", serviceName, out result, out data, null) || !result)
             {
                 ret = false;
                 return;
             }
 
-            var offset = data.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var words = data.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             // Assumes the status output's second whitespace-separated token is the state. Output
             // with fewer than two tokens throws IndexOutOfRangeException.
-            ret = offset[1] == "RUNNING";
+            ret = words[1] == "RUNNING";
         }
 
 

@@ -25,11 +25,11 @@ namespace MivoRia.Hawk.Agent.Service.Api.NancyModules
         protected string GetBearerToken()
         {
             string strReturn = "";
-            string strAccessToken = String.Join(" ", Context.Request.Headers["Authorization"]);
+            string strAccessToken = String.Join(" ", Context.Request.Headers[Constants.Authorization]);
 
             if (!String.IsNullOrEmpty(strAccessToken))
             {
-                strReturn = strAccessToken.Substring("bearer".Length+1);
+                strReturn = strAccessToken.Substring(Constants.Bearer.Length+1);
             }
 
             return strReturn;

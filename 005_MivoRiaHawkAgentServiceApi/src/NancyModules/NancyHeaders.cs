@@ -22,12 +22,12 @@ namespace MivoRia.Hawk.Agent.Service.Api.NancyModules
 
         public void AssignHeaders(NancyContext Context)
         {
-            string origin = string.Join(" ", Context.Request.Headers["Origin"]);
+            string origin = string.Join(" ", Context.Request.Headers[Constants.Origin]);
             if (_AllowedOrigins.Contains(origin))
-                Context.Response.Headers.Add("Access-Control-Allow-Origin", origin);
-            Context.Response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, PUT, DELETE, OPTIONS");
-            Context.Response.Headers.Add("Access-Control-Allow-Credentials", "true");
-            Context.Response.Headers.Add("Access-Control-Allow-Headers", "Content-Type, x-requested-with, Authorization, Accept, Origin");
+                Context.Response.Headers.Add(Constants.HeaderAccessControlAllowOrigin, origin);
+            Context.Response.Headers.Add(Constants.HeaderAccessControlAllowMethods, Constants.Methods);
+            Context.Response.Headers.Add(Constants.HeaderAccessControlAllowCredentials, Constants.True);
+            Context.Response.Headers.Add(Constants.HeaderAccessControlAllowHeaders, Constants.Allowed);
             Context.Response.Headers.Add(Constants.HeaderHawkSyntheticNodeVersion, _Version);
         }
     }

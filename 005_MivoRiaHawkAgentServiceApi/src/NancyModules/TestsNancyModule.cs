@@ -23,17 +23,17 @@ namespace MivoRia.Hawk.Agent.Service.Api.NancyModules
             Get["tests/{testExecutionId:guid}"] = parameters =>
             {
                 var results = _testsModel.GetTest(GetBearerToken(), new TestId(parameters.TestExecutionId));
-                var strCode = 200;
+                var statusCode = 200;
                 foreach (var err in results.errors)
                 {
                     // Only HTTP status codes become the status; the API's own codes 1 to 4 do not.
                     if (err.code >= 100)
                     {
-                        strCode = err.code;
+                        statusCode = err.code;
                         break;
                     }
                 }
-                return base.Response.AsJson<Results>((Results)results, (HttpStatusCode)strCode);
+                return base.Response.AsJson<Results>((Results)results, (HttpStatusCode)statusCode);
             };
             Delete["tests/{testExecutionId:guid}"] = parameters => base.Response.AsJson<Results>((Results)_testsModel.DeleteTest(GetBearerToken(), new TestId(parameters.TestExecutionId)));
             Post["tests/async"] = _ =>

@@ -23,13 +23,13 @@ namespace MivoRia.Hawk.Agent.Service.Api.NancyModules
                 };
             Get["token"] = _ =>
             {
-                var access_token = GetBearerToken();
-                return base.Response.AsJson(_TokenModel.GetApiTokenStatus(access_token));
+                var accessToken = GetBearerToken();
+                return base.Response.AsJson(_TokenModel.GetApiTokenStatus(accessToken));
             };
             Delete["token"] = _ =>
             {
-                var access_token = GetBearerToken();
-                return base.Response.AsJson(_TokenModel.DeleteApiToken(access_token));
+                var accessToken = GetBearerToken();
+                return base.Response.AsJson(_TokenModel.DeleteApiToken(accessToken));
             };
             #endregion
         }   

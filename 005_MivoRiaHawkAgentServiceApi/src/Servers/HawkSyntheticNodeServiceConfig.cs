@@ -244,7 +244,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers {
     /// exits with code 2.
     /// </summary>
     async private Task MonitorAgentService() {
-      await OsDependentWork.WaitForServiceStarted("cpsns");
+      await OsDependentWork.WaitForServiceStarted(Constants.HawkSyntheticNodeServiceName);
       GetAllConfigurationSettings(null).GetAwaiter().GetResult();
       while(true) {
         Process[] processesByName = null;
@@ -320,19 +320,19 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers {
                 errorReported = true;
               }
             }
-          } catch(HttpRequestException hreE) {
+          } catch(HttpRequestException httpException) {
             if(!httpExceptionReported) {
               ErrorEntry error = new ErrorEntry() {
                 code = 500,
-                message = $"Unable to connect to the monitor service. {(hreE.InnerException ?? hreE).Message}"
+                message = $"Unable to connect to the monitor service. {(httpException.InnerException ?? httpException).Message}"
               };
               errorAccumulator?.Errors.Add(error);
               _LoggerWrapper.Error(error);
               httpExceptionReported = true;
             }
-          } catch(SocketException seE) {
+          } catch(SocketException socketException) {
             if(!socketExceptionReported) {
-              _LoggerWrapper.Warning(() => $"Socket exception, it may be caused by HawkSyntheticNodeService not running: {seE.Message}");
+              _LoggerWrapper.Warning(() => $"Socket exception, it may be caused by HawkSyntheticNodeService not running: {socketException.Message}");
               socketExceptionReported = true;
             }
           } catch(Exception e) {

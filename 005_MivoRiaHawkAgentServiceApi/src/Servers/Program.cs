@@ -40,7 +40,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers
             builder.RegisterType<NetworkTransactionSharedState>().SingleInstance();
             builder.RegisterType<HawkSyntheticNodeServiceConfig>().As<IHawkSyntheticNodeServiceConfig>().SingleInstance();
             builder.RegisterType<TokenService>().As<ITokenService>().SingleInstance();
-            builder.RegisterType<LoggerWapper>().As<ILoggerWrapper>().SingleInstance();
+            builder.RegisterType<LoggerWrapper>().As<ILoggerWrapper>().SingleInstance();
             builder.RegisterType<NancyHeaders>().As<INancyHeaders>().SingleInstance();
 
             builder.RegisterType<ErrorAccumulator>().As<IErrorAccumulator>().InstancePerLifetimeScope();

@@ -14,9 +14,9 @@ namespace MivoRia.Hawk.Agent.Service.Api.Servers
   /// Wraps log4net so that every message carries a UTC timestamp, a level tag, the caller's file
   /// name and member name, and the messages and stack traces of any exception chain.
   /// </summary>
-  public class LoggerWapper : ILoggerWrapper
+  public class LoggerWrapper : ILoggerWrapper
   {
-    public LoggerWapper()
+    public LoggerWrapper()
     {
       // The logger field is static, so every instance reassigns the same shared logger.
       _log = LogManager.GetLogger(typeof(MivoRia.Hawk.Agent.Service.Api.Servers.Program)); // log4net implementation

@@ -8,7 +8,7 @@ namespace MivoRia.Hawk.Agent.Service.Api.Diagnostics
     /// Service control on Linux. The node service runs under mono-service, whose lock file holds
     /// its PID, so the service is running while that PID is alive.
     /// </summary>
-    internal static class Fixme
+    internal static class ServiceControl
     {
         /// <summary>
         /// For "status", data is "NAME RUNNING" or "NAME STOPPED" and result is true. Returns
