@@ -7,6 +7,6 @@ apt-get update -qq
 apt-get install -y -qq mono-complete traceroute iputils-ping dnsutils curl openssl make gcc >/dev/null
 # Runtime folders of the agent API, and its network settings file (kept if already there).
 mkdir -p /opt/mivoria/bin /var/meldalor/hawk/syntheticnode/apisvc/pending /var/meldalor/hawk/syntheticnode/apisvc/test_results /var/meldalor/registry
-[ -f /var/meldalor/hawk/syntheticnode/network_settings.json ] || cp "$here/005_MivoRiaHawkAgentServiceApi/network_settings.json" /var/meldalor/hawk/syntheticnode/network_settings.json
+[ -f /var/meldalor/hawk/syntheticnode/network_settings.json ] || cp "$here/MivoRia.Hawk.Agent.Service.Api/network_settings.json" /var/meldalor/hawk/syntheticnode/network_settings.json
 # The tester the API launches.
 install -m 0755 "$here/stubs/snsvctest/snsvctest.sh" /opt/mivoria/bin/snsvctest.exe
